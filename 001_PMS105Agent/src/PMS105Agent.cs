@@ -7,6 +7,8 @@ namespace PMS105Agent
   using System.Threading.Tasks;
   using System.Timers;
   using PMS105CL;
+  using PMS105CL.Provider;
+  using PMS105CL.Provider.Nodes;
   using global::PMS105Agent.SVC_CODE;
   using WebSocketSharp;
 

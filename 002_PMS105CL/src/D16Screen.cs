@@ -1,5 +1,3 @@
-using LogReport;
-using SASDriver;
 using System;
 using System.Management;
 using System.Net.Sockets;
@@ -18,6 +16,8 @@ namespace PMS105CL
         D16ScreenInfo screenInfo;
 
         public static string addOnName = "D16Screen";
+        public const string ENTER = "enter";
+        public const string EXIT = "exit";
         public D16Screen()
         {
 

@@ -139,6 +139,7 @@ namespace PMS105CL
                     }
                 }
             }
+            Common.InsureFolderExisting(Path.GetDirectoryName(screenImageFilePath));
             // Overwrites the GIF on every call. The returned bitmap is the same object that later
             // calls keep drawing on.
             devCnx.Save(screenImageFilePath, ImageFormat.Gif);

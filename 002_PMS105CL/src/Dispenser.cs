@@ -525,7 +525,7 @@ namespace PMS105CL
             else
             {
                 CardNode cardNode = product.GetCardByID(id);
-                if (cardNode.IsNew)
+                if (cardNode == null || cardNode.IsNew)
                 {
                     SDK.PlayVoice(dispIP, new List<byte>(new byte[] { (byte)Voice.GOODBYE }));
                 }

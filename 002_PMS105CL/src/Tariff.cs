@@ -107,7 +107,7 @@ namespace PMS105CL
             {
                 cost = cost,
                 fin = totalFin,
-                finReason = finDays < 1 ? FIN_REASON.SHORT_STAY : FIN_REASON.LEFT_ON_NEXT_DAY,
+                finReason = finDays < 1 ? FIN_REASON.NoN : FIN_REASON.SleepOver,
             };
         }
 

@@ -6,7 +6,6 @@ using System.Timers;
 using PMS105CL;
 using X509 = System.Security.Cryptography.X509Certificates;
 using PMS105CL.Provider;
-using PMS105CL.Provider.Records;
 
 namespace PMS105Agent.SVC_CODE
 {

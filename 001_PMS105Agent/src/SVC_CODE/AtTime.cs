@@ -2,6 +2,7 @@ namespace PMS105Agent.SVC_CODE
 {
   using System;
   using System.Collections.Generic;
+  using PMS105CL;
 
   public class AtTime
   {

@@ -3,6 +3,7 @@ namespace PMS105Agent.SVC_CODE
   using System;
   using System.Configuration;
   using FluentScheduler;
+  using PMS105CL;
 
   class Job_Schedule : Registry
   {

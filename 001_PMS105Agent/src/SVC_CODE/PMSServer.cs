@@ -2,7 +2,7 @@ namespace PMS105Agent.SVC_CODE
 {
   using System;
   using PMS105CL;
-  using PMS105CL.API;
+  using static PMS105CL.API;
   using PMS105CL.Provider;
   using WebSocketSharp;
 

@@ -331,7 +331,7 @@ namespace PMS105Agent.SVC_CODE
             SQLiteMemberProvider mp = new SQLiteMemberProvider();
             MemberNode db = mp.GetMemberByCard(member.card);
             if (db.IsNew && new SQLiteReservedCardProvider().GetReservedByCard(member.card).IsNew
-                    && new SQLiteCardProvider().GetCardByID(member.card).IsNew)
+                    && (new SQLiteCardProvider().GetCardByID(member.card)?.IsNew ?? true))
                 return "unknown";
 
             db.card = member.card;

@@ -22,7 +22,7 @@ namespace PMS105Agent.SVC_CODE
         public static WebSocketServer server = null;
         /// -----------
         public static bool enableAgentBroadcastLog = true;
-        static private void BroadcastLog(string msg) { WSSessionLog.Broadcast($"AGENT | {msg}"); }
+        static private void BroadcastLog(string msg) { if (enableAgentBroadcastLog) WSSessionLog.Broadcast($"AGENT | {msg}"); }
         /// ------------
         public static void Start(bool withSSL = false)
         {

@@ -8,7 +8,6 @@ using WebSocketSharp;
 using PMS105CL;
 using PMS105CL.Provider;
 using PMS105CL.Provider.Nodes;
-using PMS105CL.Provider.Records;
 
 namespace PMS105Agent.SVC_CODE
 {
@@ -67,6 +66,8 @@ namespace PMS105Agent.SVC_CODE
                         node.WSSessionHandler = handler;
                         verifiedClientsDic.Add(handler.ID.ToString(), node);
                     }
+                    else
+                        node = verifiedClientsDic[handler.ID.ToString()];
 
                     protocol.authtoken = string.Format("authtoken:{0} {1}", node.Credential, PMSLicense.IsActivated);
                     protocol.command = command;

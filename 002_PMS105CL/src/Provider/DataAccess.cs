@@ -423,6 +423,7 @@ namespace PMS105CL.Provider
             {
                 SimpleLog.Log($"Checking if migration is required for DB({ConnectionString}).", SimpleLog.Severity.Info);
                 SimpleLog.Log($"At Path: ({ConnectionStringPath}).", SimpleLog.Severity.Info);
+                Common.InsureFolderExisting(Common.agentDBFolderPath);
                 // The schema is created only when the database file does not exist yet. An
                 // existing file is never altered.
                 if (!File.Exists( ConnectionStringPath))
