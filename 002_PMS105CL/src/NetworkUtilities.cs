@@ -43,7 +43,7 @@ namespace PMS105CL
                     HOSTENT hostent = (HOSTENT)Marshal.PtrToStructure(ptr, typeof(HOSTENT));
                     ControllerConfig objControllerConfig = new ControllerConfig();
 
-                    uint ipsegment = objControllerConfig.ToInt(termIP) & 0xFFFFFF00;
+                    uint ipsegment = objControllerConfig.ToInt("255.255.255.0");
 
                     int i = 0;
                     while (true)
