@@ -222,34 +222,11 @@ namespace PMS105CL.Provider.DAL
         /// </summary>
         public void Pay(CreditNode cr, double ammount)
         {
-            if (!StartSQLiteConnection()) return;
-            string qry = @"
-                INSERT INTO pms_payments
-                    (
-                        credit_id,
-                        card,
-                        ammount,
-                        created_by,
-                        modified_by
-                    )
-                VALUES
-                    (
-                        @credit_id,
-                        @card,
-                        @ammount,
-                        @created_by,
-                        @modified_by
-                    );
-                ";
-            List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-            parameters.Add(new KeyValuePair<string, object>("@credit_id", cr.id));
-            parameters.Add(new KeyValuePair<string, object>("@card", cr.card));
-            parameters.Add(new KeyValuePair<string, object>("@ammount", ammount));
-            parameters.Add(new KeyValuePair<string, object>("@created_by", BizObject.CurrentUserName));
-            parameters.Add(new KeyValuePair<string, object>("@modified_by", BizObject.CurrentUserName));
-            ExecuteNonQuery(qry, parameters);
-
-            EndSQLiteConnection();
+            PayNode pn = new PayNode();
+            pn.credit_id = cr.id;
+            pn.card = cr.card;
+            pn.ammount = ammount;
+            new SQLitePayProvider().AddOrUpdate(pn, BizObject.CurrentUser);
         }
 
         /// <summary>
