@@ -51,7 +51,8 @@ namespace PMS105CL.Provider.Nodes
         }
 
         /// <summary>
-        /// Reads a string made by LicenseRequest into this node; a malformed one changes nothing.
+        /// Reads a string made by LicenseRequest into this node, which then gives that same string;
+        /// a malformed one changes nothing.
         /// </summary>
         public void Serialize(string licence)
         {
@@ -72,6 +73,7 @@ namespace PMS105CL.Provider.Nodes
             id = n.id;
             creation_date = n.creation_date;
             modification_date = n.modification_date;
+            insert_date = n.insert_date;
             created_by = n.created_by;
             modified_by = n.modified_by;
             productOwner = n.productOwner;
@@ -88,6 +90,9 @@ namespace PMS105CL.Provider.Nodes
             cpu = n.cpu;
             bios = n.bios;
             auth = n.auth;
+            // A node read back is unmodified (as Factory writes a request), so a stored request
+            // reads back as the same string.
+            _modified = false;
         }
 
         public bool IsOutDated
