@@ -363,7 +363,7 @@ namespace PMS105CL
             {
                 Rectangle rt = lnInfo.Recangle;
                 rt.Inflate(new Size(1, 1));
-                graphics.FillRectangle(brush, lnInfo.Recangle);
+                graphics.FillRectangle(brush, rt);
 
                 rt.X = allMargin;
                 // Example: box y 39, height 14, lnWidth 2 gives a rule at y 45.
@@ -387,7 +387,7 @@ namespace PMS105CL
             Rectangle numRect = new Rectangle(0, 0, 0, 0);
             foreach (WordInfo numInfo in numsInfo)
             {
-                numInfo.Recangle.Inflate(new Size(1, 1));
+                numInfo.Recangle = Rectangle.Inflate(numInfo.Recangle, 1, 1);
                 graphics.FillRectangle(brush, numInfo.Recangle);
                 maxLen = Math.Max(numInfo.Word.Length, maxLen);
 
