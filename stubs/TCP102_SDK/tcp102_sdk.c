@@ -386,6 +386,19 @@ static void log_line(const char *fmt, ...)
 #define MAX_TOKENS 10
 
 /* Handles one upload line; returns NULL when the callback was called, else the reason. */
+/* Hands a filled upload message to the callback registered in that slot. */
+static const char *fire(cb_fn *slot, uint32_t user, void *msg)
+{
+    cb_fn fn;
+    pthread_mutex_lock(&state_lock);
+    fn = *slot;
+    pthread_mutex_unlock(&state_lock);
+    if (fn == NULL)
+        return "no callback";
+    fn(user, msg);
+    return NULL;
+}
+
 static const char *handle_line(char *line)
 {
     char *tok[MAX_TOKENS];
@@ -394,7 +407,6 @@ static const char *handle_line(char *line)
     char *p = line;
     uint8_t ip[4];
     unsigned long seq, a, b, c, d;
-    cb_fn fn;
     uint32_t user;
 
     /* Split into words; BARCODE keeps the text after its third word as it is. */
@@ -446,11 +458,8 @@ static const char *handle_line(char *line)
             ctr->has_io = 1;
             memcpy(ctr->io, m.IO_Data, 4);
         }
-        fn = callbacks.CtrUploadIOState;
         pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.CtrUploadIOState, user, &m);
     } else if (strcmp(tok[0], "CARD") == 0) {
         CARD_NUMBER_MSG m;
         if (n != 5 || !parse_uint(tok[3], 255, &a) || !parse_uint(tok[4], 0xFFFFFFFFUL, &b))
@@ -460,12 +469,7 @@ static const char *handle_line(char *line)
         m.CommandSeq = (uint8_t)seq;
         m.ReaderID = (uint8_t)a;
         put_card_id(m.CardID, (uint32_t)b);
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.ReadedCardNumber;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.ReadedCardNumber, user, &m);
     } else if (strcmp(tok[0], "ICREAD") == 0) {
         IC_CARD_MSG m;
         if ((n != 7 && n != 8) || !parse_uint(tok[3], 255, &a) || !parse_uint(tok[4], 255, &b)
@@ -480,12 +484,7 @@ static const char *handle_line(char *line)
         m.ReadState = (uint8_t)b;
         put_card_id(m.CardID, (uint32_t)c);
         m.SectorNum = (uint8_t)d;
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.ReadedICCard;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.ReadedICCard, user, &m);
     } else if (strcmp(tok[0], "ICWRITE") == 0) {
         WRITE_IC_RETURN m;
         if (n != 7 || !parse_uint(tok[3], 255, &a) || !parse_uint(tok[4], 255, &b)
@@ -498,12 +497,7 @@ static const char *handle_line(char *line)
         m.WriteState = (uint8_t)b;
         put_card_id(m.CardID, (uint32_t)c);
         m.SectorNum = (uint8_t)d;
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.WriteICReturn;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.WriteICReturn, user, &m);
     } else if (strcmp(tok[0], "ICENTER") == 0) {
         ENTERED_IC_CARD_MSG m;
         memset(&m, 0, sizeof m);
@@ -515,12 +509,7 @@ static const char *handle_line(char *line)
         m.ReaderID = (uint8_t)a;
         put_card_id(m.CardID, (uint32_t)b);
         m.CardType = (uint8_t)c;
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.EnteredICCard;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.EnteredICCard, user, &m);
     } else if (strcmp(tok[0], "ICEXIT") == 0) {
         EXITED_IC_CARD_MSG m;
         memset(&m, 0, sizeof m);
@@ -533,12 +522,7 @@ static const char *handle_line(char *line)
         m.ReaderID = (uint8_t)a;
         put_card_id(m.CardID, (uint32_t)b);
         m.CardType = (uint8_t)c;
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.ExitedICCard;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.ExitedICCard, user, &m);
     } else if (strcmp(tok[0], "IDREC") == 0) {
         ID_CARD_RECORD_MSG m;
         memset(&m, 0, sizeof m);
@@ -550,12 +534,7 @@ static const char *handle_line(char *line)
         m.Seq_Num = (uint8_t)a;
         put_card_id(m.CardID, (uint32_t)b);
         m.CardType = (uint8_t)c;
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.CtrUploadIDRecord;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.CtrUploadIDRecord, user, &m);
     } else if (strcmp(tok[0], "BARCODE") == 0) {
         BAR_CODE_MSG m;
         size_t len;
@@ -569,12 +548,7 @@ static const char *handle_line(char *line)
         m.CommandSeq = (uint8_t)seq;
         m.DataLen = (uint8_t)len;
         memcpy(m.BarData, rest, len);
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.CtrUploadBarCode;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.CtrUploadBarCode, user, &m);
     } else if (strcmp(tok[0], "RS232") == 0) {
         RS232_RECEIVED_DATA_MSG m;
         int len;
@@ -586,16 +560,10 @@ static const char *handle_line(char *line)
         m.CommandSeq = (uint8_t)seq;
         m.ReaderNum = (uint8_t)a;
         m.DataLen = (uint8_t)len;
-        pthread_mutex_lock(&state_lock);
-        fn = callbacks.CtrUploadRS232Data;
-        pthread_mutex_unlock(&state_lock);
-        if (fn == NULL)
-            return "no callback";
-        fn(user, &m);
+        return fire(&callbacks.CtrUploadRS232Data, user, &m);
     } else {
         return "unknown upload kind";
     }
-    return NULL;
 }
 
 static void answer(int fd, const char *reason)
