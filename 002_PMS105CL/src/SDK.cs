@@ -691,7 +691,10 @@ namespace PMS105CL
 
         public static byte ReadCardList(string ctr_ip, uint sequence, uint time_out, UInt16 list_seq, ref API.STRUCT_CARD_LIST card_list)
         {
-            return (byte)PMS105.ERROR_NUMBER.UKNOWN;
+            byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
+            ret = API.TCP105_ReadCardList(ctr_ip, sequence, time_out, list_seq, ref card_list);
+            SimpleLog.Log(" . " + Common.getErrorMessage(ret));
+            return ret;
         }
 
         #endregion

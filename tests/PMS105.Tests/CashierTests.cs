@@ -101,18 +101,12 @@ namespace PMS105.Tests
         [Fact]
         public void HelpListsTheCommandsAndStateSubscribesToGateEvents()
         {
-            // The list takes one line a command, more than a PMSProtocol field holds: read the raw message.
-            var raw = new List<string>();
-            var ws = new WebSocket($"ws://127.0.0.1:{WSSession.port}/pms");
-            ws.OnMessage += (s, e) => { lock (raw) raw.Add(e.Data); };
-            ws.Connect();
             using (var active = PmsClient.LoggedIn())
             using (var idle = PmsClient.LoggedIn())
             {
-                ws.Send(new PMSProtocol("test") { command = "help", authtoken = active.Token }.Message);
-                Assert.True(SpinWait.SpinUntil(() => { lock (raw) return raw.Count > 0; }, 5000));
+                var help = active.Send("help").response.Split(new[] { "; " }, StringSplitOptions.None);
                 foreach (string cmd in new[] { "login", "cashier", "paycashier", "refundcashier", "insiders", "ticket_history", "getconfigs", "setconfigs" })
-                    Assert.Contains(raw[0].Split('\n'), line => line.Split(' ')[0] == cmd);
+                    Assert.Contains(help, line => line.Split(' ')[0] == cmd);
 
                 Assert.Equal("ok", active.Send("state").response);
                 Assert.Equal("help", idle.Send("help").command);
@@ -120,7 +114,27 @@ namespace PMS105.Tests
                 Assert.Equal("ticket 42", active.Event("issued").response);
                 Assert.Null(idle.Event("issued", 500));
             }
-            ws.Close();
+        }
+
+        [Fact]
+        public void EachCommandActsAsTheUserWhoseTokenItCarries()
+        {
+            using (var c = PmsClient.LoggedIn())
+            {
+                Assert.Equal("ok", c.Send("state").response);
+                c.Send("saveuser", new UserNode { UserName = "desk_clerk", Password = "pw", Permissions = 1 }.JsonStringfy());
+                c.Token = c.Login("desk_clerk", "pw").authtoken;
+                var range = c.Send("savercard", new ReservedCardNode { card_from = 906000000, card_to = 906000009 }.JsonStringfy());
+                Assert.Equal("desk_clerk", new SQLiteReservedCardProvider().GetReservedByCard(906000000).created_by);
+                Assert.Equal(c.Token, range.authtoken);
+
+                // A new admin token, as a re-login after the first one ran out hands out.
+                string renewed = new UserNode("admin", "admin", DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60).Credential;
+                c.Token = $"authtoken:{renewed} False";
+                Assert.Contains(renewed, c.Send("state").authtoken);
+                AgentFixture.Call(Cmds, null, "OnTicketIssued", "ticket 43");
+                Assert.Equal("ticket 43", c.Event("issued").response);
+            }
         }
 
         [Fact]

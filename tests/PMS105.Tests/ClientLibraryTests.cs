@@ -101,6 +101,16 @@ namespace PMS105.Tests
         }
 
         [Fact]
+        public void ACardLoadedIntoTheControllersListReadsBack()
+        {
+            var card = new API.STRUCT_CARD_LIST();
+            Assert.Equal(0, SDK.LoadCardList(Ctr, 7, 3000000050, 1, 2030, 1, 2, "ABC 123"));
+            Assert.Equal(0, SDK.ReadCardList(Ctr, 1, 3, 7, ref card));
+            Assert.Equal((3000000050u, 2030), (card.CardID, (int)card.StopEffectTimeYear));
+            Assert.Contains($"ReadCardList {Ctr} seq=1 list_seq=7 card=3000000050 type=1 stop=2030-01-02 plate=ABC 123", StubLog());
+        }
+
+        [Fact]
         public void GetHostIPAnswersThisMachinesAddressInTheControllersSubnetOnly()
         {
             // Of this machine's addresses, the one its host name resolves to answers itself.

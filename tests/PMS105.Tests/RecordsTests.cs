@@ -147,6 +147,43 @@ namespace PMS105.Tests
             }
         }
 
+        [Fact]
+        public void ThreePaymentsOfAThirdPayTheCredit()
+        {
+            using (var c = PmsClient.LoggedIn())
+            {
+                uint card = Base + 600;
+                Member(c, card);
+                var credit = Send(c, "savecredit", Credit(card, Now, Now + 86400, 99.90)).ToNode<GVCreditNode>();
+                for (int i = 0; i < 3; i++)
+                    Send(c, "paycredit 33.30", credit);
+                Assert.Equal("paid", Send(c, "paycredit 33.30", credit));
+                Assert.False(Send(c, "savecredit", Credit(card, Now + 86400, Now + 2 * 86400, 10)).ToNode<GVCreditNode>().IsNew);
+            }
+        }
+
+        [Fact]
+        public void CardNumbersFrom2Pow31UpAreStoredAndReadBackUnchanged()
+        {
+            using (var c = PmsClient.LoggedIn())
+            {
+                const uint card = 3000000050;
+                var range = Send(c, "savercard", new ReservedCardNode { card_from = 3000000000, card_to = 3000000099 }).ToNode<ReservedCardNode>();
+                Assert.Equal(range.id, Send(c, $"getrcard {card}").ToNode<ReservedCardNode>().id);
+                Assert.Single(Send(c, "getrcards").ToNode<ReservedCardsNode>().rCards, r => r.card_from == 3000000000 && r.card_to == 3000000099);
+
+                Assert.Equal(card, Member(c, card).card);
+                Assert.Equal(card, c.Send("getmember", card.ToString()).response.ToNode<MemberNode>().card);
+                var credit = Send(c, "savecredit", Credit(card, Now, Now + 86400, 10)).ToNode<GVCreditNode>();
+                Send(c, "paycredit 10", credit);
+                Assert.Equal(card, Send(c, $"getcredits {card}").ToNode<MembersNode>().credits.Single().card);
+                Assert.Equal(card, Send(c, $"get_card_payments {card}").ToNode<MembersNode>().payments.Single().card);
+
+                new SQLiteCardProvider().AddOrUpdateCard(new CardNode { card = 4294967295 }, BizObject.CurrentUser);
+                Assert.False(new SQLiteCardProvider().GetCardByID(4294967295).IsNew);
+            }
+        }
+
         static (int insiders, int occupied) Counts(PmsClient c) =>
             (Send(c, "insiders").ToNode<InsidersNode>().members, Dispenser.GetOccupiedPlaces());
 

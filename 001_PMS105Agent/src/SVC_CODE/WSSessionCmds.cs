@@ -67,7 +67,11 @@ namespace PMS105Agent.SVC_CODE
                         verifiedClientsDic.Add(handler.ID.ToString(), node);
                     }
                     else
-                        node = verifiedClientsDic[handler.ID.ToString()];
+                    {
+                        node.WSSessionHandler = handler;
+                        node.isActiveClient = verifiedClientsDic[handler.ID.ToString()].isActiveClient;
+                        verifiedClientsDic[handler.ID.ToString()] = node;
+                    }
 
                     protocol.authtoken = string.Format("authtoken:{0} {1}", node.Credential, PMSLicense.IsActivated);
                     protocol.command = command;

@@ -163,8 +163,9 @@ namespace PMS105CL.Provider
                 foreach (KeyValuePair<string, object> item in parameters)
                 {
                     {
-                        // Names must match the placeholders in qry, including the '@' prefix.
-                        command.Parameters.AddWithValue(item.Key, item.Value);
+                        // Names must match the placeholders in qry, including the '@' prefix. A uint is bound as a
+                        // long, which holds its whole range.
+                        command.Parameters.AddWithValue(item.Key, item.Value is uint u ? (long)u : item.Value);
                     }
                 }
             }

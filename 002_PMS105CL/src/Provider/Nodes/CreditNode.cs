@@ -16,7 +16,7 @@ namespace PMS105CL.Provider.Nodes
 
         public bool IsPaid
         {
-            get { return paid >= due_money; }
+            get { return Math.Round(paid, 2) >= Math.Round(due_money, 2); }
         }
 
         public bool IsActive
