@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using PMS105Agent;
 using PMS105Agent.SVC_CODE;
 using PMS105CL;
