@@ -335,6 +335,10 @@ namespace PMS105.Tests
             using (var log = new PmsClient("/pmslog", "PMS_LOG_Port"))
             using (var client = PmsClient.LoggedIn())
             {
+                client.Login("admin", "desk-secret");
+                Assert.NotNull(log.Next(p => p.session_id.EndsWith("Command(login admin)")));
+                Assert.Null(log.Next(p => p.session_id.Contains("desk-secret"), 500));
+
                 client.Send("marker1");
                 Assert.NotNull(log.Next(p => p.session_id.StartsWith("AGENT | ") && p.session_id.Contains("Command(marker1)")));
 
@@ -353,6 +357,8 @@ namespace PMS105.Tests
 
                 client.Post("log loud cashier hello desk");
                 Assert.NotNull(log.Next(p => p.session_id == "hello desk"));
+                client.Post("log loud cashier");
+                Assert.NotNull(log.Next(p => p.session_id == null));
             }
         }
 

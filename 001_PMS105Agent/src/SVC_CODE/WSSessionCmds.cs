@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Configuration;
@@ -22,8 +23,8 @@ namespace PMS105Agent.SVC_CODE
             string logLoudCmd = "log loud ";
             if (protocol.command.ToLower().StartsWith(logLoudCmd))
             {
-                string dir = protocol.command.Substring(logLoudCmd.Length, (protocol.command.IndexOf(' ', logLoudCmd.Length) - logLoudCmd.Length));
-                string msg = protocol.command.Substring(logLoudCmd.Length + dir.Length + 1);
+                string dir = protocol.command.Substring(logLoudCmd.Length, ((protocol.command + " ").IndexOf(' ', logLoudCmd.Length) - logLoudCmd.Length));
+                string msg = (protocol.command.Length > logLoudCmd.Length + dir.Length ? protocol.command.Substring(logLoudCmd.Length + dir.Length + 1) : "");
                 toks = new string[] { "logloud", dir, msg };
             }
 
@@ -34,7 +35,7 @@ namespace PMS105Agent.SVC_CODE
 
             if (command.ToLower().Equals("login"))
             {
-                SimpleLog.Log("WS" + user + ".Command(" + protocol.command + ")", SimpleLog.Severity.Audit);
+                SimpleLog.Log("WS" + user + ".Command(" + string.Join(" ", toks.Take(2)) + ")", SimpleLog.Severity.Audit);
 
                 if (toks.Length == 3)
                 {
@@ -64,7 +65,7 @@ namespace PMS105Agent.SVC_CODE
                     if (!verifiedClientsDic.ContainsKey(handler.ID.ToString()))
                     {
                         node.WSSessionHandler = handler;
-                        verifiedClientsDic.Add(handler.ID.ToString(), node);
+                        verifiedClientsDic.TryAdd(handler.ID.ToString(), node);
                     }
                     else
                     {
@@ -245,7 +246,7 @@ namespace PMS105Agent.SVC_CODE
                     break;
                 case "ticket_history":
                     int page;
-                    if (!int.TryParse(args[1], out page))
+                    if (args.Length < 2 || !int.TryParse(args[1], out page))
                         page = 1;
                     rslt = Program.Agent.Server.CashierHandler.TicketHistory(page, authUser);
                     protocol.response = rslt;
@@ -253,7 +254,7 @@ namespace PMS105Agent.SVC_CODE
                     break;
                 case "member_history":
                     int mpage;
-                    if (!int.TryParse(args[1], out mpage))
+                    if (args.Length < 2 || !int.TryParse(args[1], out mpage))
                         mpage = 1;
                     rslt = Program.Agent.Server.CashierHandler.MemberHistory(mpage, authUser);
                     protocol.response = rslt;
@@ -321,7 +322,7 @@ namespace PMS105Agent.SVC_CODE
                     break;
             }//switch
         }
-        public static Dictionary<string, UserNode> verifiedClientsDic = new Dictionary<string, UserNode>();
+        public static ConcurrentDictionary<string, UserNode> verifiedClientsDic = new ConcurrentDictionary<string, UserNode>();
         private static void CleanTimedoutSessions()
         {
             var noResponseMsg = new PMSProtocol(PMSProtocol.PERMINANTE_SESSION_OF_AGENT);
@@ -329,7 +330,7 @@ namespace PMS105Agent.SVC_CODE
             noResponseMsg.response = "";
             foreach (var keyvalue in verifiedClientsDic.Where(item => item.Value.IsTimedout || ((WSSession)item.Value.WSSessionHandler).State != WebSocketState.Open).ToArray())
             {
-                verifiedClientsDic.Remove(keyvalue.Key);
+                verifiedClientsDic.TryRemove(keyvalue.Key, out _);
             }
 
         }
