@@ -208,7 +208,8 @@ namespace PMS105Agent
     public string Begin()
     {
       SimpleLog.Log("Let's begin the service.");
-      new ServiceController(Program.Agent.ServiceName).Start();
+      using (ServiceController serviceController = new ServiceController(Program.Agent.ServiceName))
+        serviceController.Start();
       return "Done";
     }
 
@@ -218,19 +219,23 @@ namespace PMS105Agent
     public static string End()
     {
       SimpleLog.Log("Let's end the service.");
-      new ServiceController(Program.Agent.ServiceName).Stop();
+      using (ServiceController serviceController = new ServiceController(Program.Agent.ServiceName))
+        serviceController.Stop();
       return "Done";
     }
 
     /// <summary>
-    /// Stop and Start are issued back to back without waiting for the stopped state.
+    /// Start is issued once Stop has brought the service to the stopped state.
     /// </summary>
     internal string Restart()
     {
       SimpleLog.Log("Let's restart the service.");
-      ServiceController serviceController = new ServiceController(Program.Agent.ServiceName);
-      serviceController.Stop();
-      serviceController.Start();
+      using (ServiceController serviceController = new ServiceController(Program.Agent.ServiceName))
+      {
+        serviceController.Stop();
+        serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+        serviceController.Start();
+      }
       return "Done";
     }
 

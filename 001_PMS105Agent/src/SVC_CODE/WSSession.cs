@@ -55,6 +55,7 @@ namespace PMS105Agent.SVC_CODE
         {
             try
             {
+                SimpleLog.BROADCAST_LOG -= BroadcastLog;
                 if (server != null)
                 {
                     server.Stop();
@@ -104,9 +105,12 @@ namespace PMS105Agent.SVC_CODE
         {
             try
             {
-                foreach (string msg in postbondMsg)
-                    SessionsProxy.Broadcast(msg);
-                postbondMsg.Clear();
+                lock (postbondMsg)
+                {
+                    foreach (string msg in postbondMsg)
+                        SessionsProxy.Broadcast(msg);
+                    postbondMsg.Clear();
+                }
             }
             catch(Exception exc)
             {
@@ -123,7 +127,7 @@ namespace PMS105Agent.SVC_CODE
             catch(Exception exc)
             {
                 SimpleLog.Log(exc);
-                postbondMsg.Add(msg);
+                lock (postbondMsg) postbondMsg.Add(msg);
             }
         }
     }

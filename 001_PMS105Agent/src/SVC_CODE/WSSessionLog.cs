@@ -60,12 +60,15 @@ namespace PMS105Agent.SVC_CODE
         {
             try
             {
-                foreach (var pstMsg in postbondMsg)
+                lock (postbondMsg)
                 {
-                    if (SessionsProxy != null)
-                        SessionsProxy.Broadcast(pstMsg);
+                    foreach (var pstMsg in postbondMsg)
+                    {
+                        if (SessionsProxy != null)
+                            SessionsProxy.Broadcast(pstMsg);
+                    }
+                    postbondMsg.Clear();
                 }
-                postbondMsg.Clear();
             }
             catch
             {
@@ -85,7 +88,7 @@ namespace PMS105Agent.SVC_CODE
             catch (Exception X)
             {
                 SimpleLog.Log(X);
-                postbondMsg.Add(msg);
+                lock (postbondMsg) postbondMsg.Add(msg);
             }
         }
         protected override void OnMessage(MessageEventArgs e)
