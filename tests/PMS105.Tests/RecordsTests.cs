@@ -81,6 +81,8 @@ namespace PMS105.Tests
                 var user = new UserNode { UserName = "records_clerk", Password = "first", Permissions = 3, full_name = "Clerk" };
                 var saved = Send(c, "saveuser", user).ToNode<UserNode>();
                 Assert.False(saved.IsNew);
+                saved.modified = false;
+                Assert.False(saved.modified);
                 Assert.StartsWith("authtoken:", Token("first"));
 
                 user.Password = "second";

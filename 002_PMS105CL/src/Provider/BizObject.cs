@@ -180,8 +180,7 @@ namespace PMS105CL.Provider
         public bool modified
         {
             get { return _modified; }
-            // Setting this to false still leaves the flag true.
-            set { _modified = value; _modified = true; }
+            set { _modified = value; }
         }
         public DateTime insert_date
         {

@@ -113,6 +113,9 @@ namespace PMS105CL.Provider
                 catch (Exception ex)
                 {
                     SimpleLog.Log(ex);
+                    // A failed start is not counted and keeps no connection; its caller skips End.
+                    internalCounter--;
+                    con = null;
                     return false;
                 }
             }
@@ -216,12 +219,14 @@ namespace PMS105CL.Provider
             catch (Exception ex)
             {
                 SimpleLog.Log(ex);
-                // The retry opens a new connection that is never closed. An exception thrown in
+                // The retry runs on a new connection, closed when it ends. An exception thrown in
                 // this second attempt reaches the caller.
-                command.Connection = new SQLiteConnection(ConnectionString);
-                command.Connection.Open();
+                using (command.Connection = new SQLiteConnection(ConnectionString))
+                {
+                    command.Connection.Open();
 
-                return command.ExecuteNonQuery();
+                    return command.ExecuteNonQuery();
+                }
             }
         }
 
@@ -243,10 +248,12 @@ namespace PMS105CL.Provider
             catch (Exception ex)
             {
                 SimpleLog.Log(ex);
-                command.Connection = new SQLiteConnection(ConnectionString);
-                command.Connection.Open();
+                using (command.Connection = new SQLiteConnection(ConnectionString))
+                {
+                    command.Connection.Open();
 
-                return command.ExecuteScalar();
+                    return command.ExecuteScalar();
+                }
             }
         }
 
@@ -271,9 +278,8 @@ namespace PMS105CL.Provider
             catch (Exception ex)
             {
                 SimpleLog.Log(ex);
-                // On any failure returns an empty DataSet, so callers cannot tell an error apart
-                // from no rows.
-                return new DataSet();
+                // A failure reaches the caller, so it is not taken for no rows.
+                throw;
             }
         }
 
@@ -299,7 +305,8 @@ namespace PMS105CL.Provider
                 SimpleLog.Log(ex);
                 command.Connection = new SQLiteConnection(ConnectionString);
                 command.Connection.Open();
-                this.reader = command.ExecuteReader();
+                // Closing the reader closes this connection too.
+                this.reader = command.ExecuteReader(CommandBehavior.CloseConnection);
                 return this.reader;
             }
         }
@@ -385,11 +392,14 @@ namespace PMS105CL.Provider
 
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
 
-            int ret = ExecuteNonQuery(qryStatment, parameters);
-
-            EndSQLiteConnection();
-
-            return ret;
+            try
+            {
+                return ExecuteNonQuery(qryStatment, parameters);
+            }
+            finally
+            {
+                EndSQLiteConnection();
+            }
         }
 
         public object RunScalar(string qryStatment)
@@ -399,11 +409,14 @@ namespace PMS105CL.Provider
 
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
 
-            object ret = ExecuteScalar(qryStatment, parameters);
-
-            EndSQLiteConnection();
-
-            return ret;
+            try
+            {
+                return ExecuteScalar(qryStatment, parameters);
+            }
+            finally
+            {
+                EndSQLiteConnection();
+            }
         }
 
         private void LogTime_Start()
@@ -425,9 +438,9 @@ namespace PMS105CL.Provider
                 SimpleLog.Log($"Checking if migration is required for DB({ConnectionString}).", SimpleLog.Severity.Info);
                 SimpleLog.Log($"At Path: ({ConnectionStringPath}).", SimpleLog.Severity.Info);
                 Common.InsureFolderExisting(Common.agentDBFolderPath);
-                // The schema is created only when the database file does not exist yet. An
-                // existing file is never altered.
-                if (!File.Exists( ConnectionStringPath))
+                // The schema is created only when the database file does not exist yet or is still
+                // empty, as a failed first migration leaves it. A file with data is never altered.
+                if (!File.Exists( ConnectionStringPath) || new FileInfo(ConnectionStringPath).Length == 0)
                 {
                     SimpleLog.Log($"Start migrating DB({ConnectionString}).", SimpleLog.Severity.Info);
                     if (StartSQLiteConnection())

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Runtime.Caching;
@@ -12,9 +13,9 @@ namespace PMS105CL.Provider
 
         /// <summary>
         /// Holds users who logged in successfully, so VerifyLogin can check signatures without a
-        /// database query. This dictionary has no locking.
+        /// database query. Logins and checks on several sessions use it at once.
         /// </summary>
-        public static Dictionary<string, UserNode> knownUsers = new Dictionary<string, UserNode>();
+        public static ConcurrentDictionary<string, UserNode> knownUsers = new ConcurrentDictionary<string, UserNode>();
         /// <summary>
         /// Names that are not in the database, cached for one hour so repeated failed logins do not
         /// query the database.
@@ -134,8 +135,8 @@ namespace PMS105CL.Provider
                 WHERE
                     id = @id;
                 ";
-            // The new row is tagged with id_helper so the following SELECT can find the id it was
-            // given. The tag is cleared right after the insert.
+            // The following SELECT reads the id this connection's insert was given. The row is tagged
+            // with id_helper, and the tag is cleared right after the insert.
             string qrKyAdd = @"
                 INSERT INTO sys_users
                     (
@@ -164,7 +165,7 @@ namespace PMS105CL.Provider
                         @modified_by
 
                     );
-                SELECT id FROM sys_users WHERE id_helper=@id_helper;
+                SELECT last_insert_rowid();
                 ";
             string qry = isnew?qrKyAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
@@ -181,7 +182,7 @@ namespace PMS105CL.Provider
                 parameters.Add(new KeyValuePair<string, object>("@id_helper", BizObject.id_helper));
                 parameters.Add(new KeyValuePair<string, object>("@created_by", authUser.UserName));
                 object newId = ExecuteScalar(qry, parameters);
-                // If the SELECT finds no row, id stays -1 and IsNew stays true.
+                // If the SELECT gives no id, id stays -1 and IsNew stays true.
                 usr.id = (newId == null || newId.GetType() == typeof(DBNull)) ? -1 : (long)newId;
 
                 List<KeyValuePair<string, object>> helperParameters = new List<KeyValuePair<string, object>>();
@@ -249,7 +250,7 @@ namespace PMS105CL.Provider
                     // that entry.
                     if (result && !knownUsers.TryGetValue(requestSign.UserName, out nodeFromCache))
                     {
-                        knownUsers.Add(dbUser.UserName, dbUser);
+                        knownUsers.TryAdd(dbUser.UserName, dbUser);
                     }
                 }
             }
