@@ -141,7 +141,7 @@ namespace PMS105CL.Provider.DAL
                         @created_by,
                         @modified_by
                     );
-                SELECT id FROM pms_cards WHERE id_helper=@id_helper;
+                SELECT last_insert_rowid();
                 ";
             string qry = isnew ? qrKyAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();

@@ -92,7 +92,7 @@ namespace PMS105CL.Provider.DAL
                         @created_by,
                         @modified_by
                     );
-                SELECT id FROM pms_payments WHERE id_helper=@id_helper;
+                SELECT last_insert_rowid();
                 ";
             string qry = isnew ? qrKyAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
