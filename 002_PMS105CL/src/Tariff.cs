@@ -36,7 +36,7 @@ namespace PMS105CL
 
             // Round-trips the card's timestamp through an en-US text form, so the result keeps
             // whole seconds only and has an unspecified Kind.
-            DateTime start = DateTime.Parse(Common.datetime_from_identifier(card).ToString("MMM dd, yyyy  hh:mm:ss tt", cultureInfo));
+            DateTime start = DateTime.Parse(Common.datetime_from_identifier(card).ToString("MMM dd, yyyy  hh:mm:ss tt", cultureInfo), cultureInfo);
             DateTime end = GetNow();
 
             // Inside the grace period the ticket costs nothing and no fine is applied. Past it,
@@ -160,9 +160,14 @@ namespace PMS105CL
                         // The extra minute steps past a line's inclusive end, for example from
                         // 05:59 to 06:00. For this to work, the lines must be listed in time order
                         // with no gaps.
-                        current             = current.AddMinutes(totalMinutes+1);
+                        current             = slotStart.AddMinutes(totalMinutes+1);
                     }
                 }
+
+                // A stay that starts in the day's last minute (23:59) matches no line, so the next
+                // pass starts at midnight.
+                if (current.ToString("ddd", cultureInfo) == day)
+                    current = current.Date.AddDays(1);
 
                 midnightsCounter--;
             }

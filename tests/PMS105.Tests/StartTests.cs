@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using PMS105Agent;
 using PMS105CL;
 using PMS105CL.Provider;
@@ -51,6 +55,10 @@ namespace PMS105.Tests
         public void TariffChargesNothingInTheFreeMinutesThenTheFirstShiftPerStartedHourPlusTheSleepOverFine()
         {
             Assert.Equal(0, Tariff.CalcTicketCostByCard(Common.identifier(DateTime.Now.AddMinutes(-5))).cost);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ar-SA");
+            try { Assert.Equal(0, Tariff.CalcTicketCostByCard(Common.identifier(DateTime.Now.AddMinutes(-5))).cost); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             Tariff.SetCustomTariffs(new DispenserConfig() { shift0Price = 10, shift1Price = 20, shift2Price = 30 });
             try
             {
@@ -60,6 +68,14 @@ namespace PMS105.Tests
                 Assert.Equal(18 * 20 + 500, cost.cost);
                 Assert.Equal(500, cost.fin);
                 Assert.Equal(FIN_REASON.SleepOver, cost.finReason);
+
+                // Tickets from the last minute of a shift (13:59, 23:59) two days ago are priced as well.
+                foreach (int minute in new[] { 13 * 60 + 59, 23 * 60 + 59 })
+                {
+                    var late = Task.Run(() => Tariff.CalcTicketCostByCard(Common.identifier(DateTime.Today.AddDays(-2).AddMinutes(minute)), new StringBuilder(0, 1 << 20)));
+                    Assert.True(late.Wait(10000));
+                    Assert.Equal(500, late.Result.fin);
+                }
             }
             finally
             {
