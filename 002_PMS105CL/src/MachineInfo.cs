@@ -108,7 +108,7 @@ namespace PMS105CL
 
         public static void GetDomainUser(String domain)
         {
-            SelectQuery sq = new SelectQuery(@"SELECT * FROM Win32_UserAccount  WHERE Domain=");
+            SelectQuery sq = new SelectQuery(@"SELECT * FROM Win32_UserAccount  WHERE Domain='" + domain + "'");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(new ManagementScope("root\\cimv2"), sq);
             foreach (ManagementObject disk in searcher.Get())
             {
