@@ -2,6 +2,7 @@ using PMS105CL.Provider;
 using PMS105CL.Provider.DAL;
 using PMS105CL.Provider.Nodes;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 
@@ -47,17 +48,17 @@ namespace PMS105CL
         private static readonly object _lockPickButton = new object();
         public static DispenserConfig config = new DispenserConfig();
         /// <summary>
-        /// Plain Dictionary with no lock; concurrent IO and card events for new IPs can race on
-        /// Add.
+        /// IO and card events arrive on different threads, so the sessions are kept in a
+        /// ConcurrentDictionary and a new IP's session is added once.
         /// </summary>
-        static Dictionary<string, DispenserSession> dicDispSessions = new Dictionary<string, DispenserSession>();
+        static ConcurrentDictionary<string, DispenserSession> dicDispSessions = new ConcurrentDictionary<string, DispenserSession>();
         private static void LastIssuedCard_Set(string dispIp, CardNode cardNode)
         {
             DispenserSession session;
             if (dicDispSessions.TryGetValue(dispIp, out session))
                 session.lastIssuedCard = cardNode;
             else
-                dicDispSessions.Add(dispIp, new DispenserSession() { lastIssuedCard = cardNode });
+                dicDispSessions.GetOrAdd(dispIp, ip => new DispenserSession()).lastIssuedCard = cardNode;
         }
         private static CardNode LastIssuedCard_Get(string dispIp)
         {
@@ -76,7 +77,7 @@ namespace PMS105CL
             if (dicDispSessions.TryGetValue(dispIp, out session))
                 session.allowIssueTicket = allowIssueTicket;
             else
-                dicDispSessions.Add(dispIp, new DispenserSession() { allowIssueTicket = allowIssueTicket });
+                dicDispSessions.GetOrAdd(dispIp, ip => new DispenserSession()).allowIssueTicket = allowIssueTicket;
         }
 
         /// <summary>
@@ -97,7 +98,7 @@ namespace PMS105CL
             if (dicDispSessions.TryGetValue(dispIp, out session))
                 session.isVipAction = isVipAction;
             else
-                dicDispSessions.Add(dispIp, new DispenserSession() { isVipAction = isVipAction });
+                dicDispSessions.GetOrAdd(dispIp, ip => new DispenserSession()).isVipAction = isVipAction;
         }
 
         private static bool IsVipAction_Get(string dispIp)

@@ -130,7 +130,7 @@ namespace PMS105CL
         {
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
-            ret = API.TCP105_ResetController(ctr_ip, PMS105.SEQ_FIRST, PMS105.TIME_OUT_DEFAULT_IN_SECOND);
+            ret = API.TCP105_ResetController(ctr_ip, sequence, time_out);
             SimpleLog.Log(String.Format("ResetController({0},{1},{2}) ", ctr_ip, sequence, time_out) + Common.getErrorMessage(ret));
 
             return ret;
@@ -148,7 +148,7 @@ namespace PMS105CL
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
             byte[] buf = new byte[13];
-            ret = API.TCP105_ReadControllerVersion(ctr_ip, PMS105.SEQ_FIRST, PMS105.TIME_OUT_DEFAULT_IN_SECOND, buf);
+            ret = API.TCP105_ReadControllerVersion(ctr_ip, sequence, time_out, buf);
 
             SimpleLog.Log(String.Format("ReadControllerVersion({0},{1},{2}) ", ctr_ip, sequence, time_out) + Common.getErrorMessage(ret));
             // All 13 bytes are decoded, so unused trailing zero bytes remain in the string as '\0'

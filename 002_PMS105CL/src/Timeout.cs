@@ -32,6 +32,7 @@ namespace PMS105CL
             // A new timer replaces any earlier one without stopping it, so Do should be called
             // only once per instance.
             tmr = new System.Timers.Timer(msec);
+            tmr.AutoReset = false;
             tmr.Elapsed += (object source, System.Timers.ElapsedEventArgs arg) =>
             {
                 tmr?.Stop();

@@ -16,7 +16,7 @@ namespace KP352Printer
         public static byte KP352Port
         {
             get {
-                var portName = ConfigurationManager.AppSettings["KP352PRINTER_PORT_NAME"];
+                var portName = ConfigurationManager.AppSettings["KP352PRINTER_PORT_NAME"] ?? "";
                 byte port = 1;
                 if (portName.ToUpper().Trim().Equals("COM1")) {
                     port = 1;
@@ -293,6 +293,8 @@ namespace KP352Printer
             printInfo.pDataType = "RAW";
             printInfo.pDocName = "Bit Image Test";
             IntPtr hPrinter = new System.IntPtr(0);
+            // A failed start is thrown only after the buffer and the printer handle are released.
+            System.ComponentModel.Win32Exception error = null;
             //This line opens a handle to the printer and allows you to call other printing API functions.
             if (NativeMethods.OpenPrinter(printerName.Normalize(), out hPrinter, System.IntPtr.Zero))
             {
@@ -313,16 +315,18 @@ namespace KP352Printer
                         NativeMethods.EndPagePrinter(hPrinter);
                     }
                     else
-                        throw new System.ComponentModel.Win32Exception();
+                        error = new System.ComponentModel.Win32Exception();
 
                     System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pUnmanagedBytes);
 
                     NativeMethods.EndDocPrinter(hPrinter);
                 }
                 else
-                    throw new System.ComponentModel.Win32Exception();
+                    error = new System.ComponentModel.Win32Exception();
 
                 NativeMethods.ClosePrinter(hPrinter);
+                if (error != null)
+                    throw error;
             }
             else
                 throw new System.ComponentModel.Win32Exception();
