@@ -395,7 +395,7 @@ namespace PMS105CL
 
                 if ((int)tempLang[tempId] == (int)Text_LANG.Arabic)
                 {
-                    numRect.X = Math.Min(numInfo.Recangle.X, numRect.X);
+                    numRect.X = numInfo == numsInfo[0] ? numInfo.Recangle.X : Math.Min(numInfo.Recangle.X, numRect.X);
                     sepX = numRect.X + numRect.Width + sepMargin;
                 }
                 else

@@ -129,6 +129,21 @@ namespace PMS105.Tests
         }
 
         [Fact]
+        public void TheArabicNumberColumnAndItsSeparatorFollowTheNumbers()
+        {
+            Start(id);
+            Assert.NotEqual(Separator(Text_ALIGN.Center), Separator(Text_ALIGN.Right));
+        }
+
+        /// <summary>Draws the statistics template; returns the column most often yellow, its separator.</summary>
+        static int Separator(Text_ALIGN align)
+        {
+            Screen.ScreenImg.Clear();
+            Bitmap drawn = Screen.ScreenImg.WriteLine(Screen.ScreenImg.templates[1], 1, 14, Color.Yellow, align, 1, 3, 1, 2);
+            return Enumerable.Range(0, 128).OrderByDescending(x => Enumerable.Range(0, 128).Count(y => drawn.GetPixel(x, y).ToArgb() == Color.Yellow.ToArgb())).First();
+        }
+
+        [Fact]
         public void AScreenNotAskedForIsClearedOfItsImagesAndProgram()
         {
             config.screeID = Other;
