@@ -59,8 +59,10 @@ namespace PMS105CL
                 comMgr = new SDKLibrary.HDCommunicationManager();
             }
             SimpleLog.Log($"Communicator.Init.hook-wires", SimpleLog.Severity.Info);
-            // Handlers are added on every Init call, so calling Init twice delivers each report
-            // twice.
+            // Handlers are removed before they are added, so calling Init again delivers each
+            // report once.
+            comMgr.MsgReport -= MsgReport;
+            comMgr.ResolvedInfoReport -= ResolvedInfoReport;
             comMgr.MsgReport += MsgReport;
             comMgr.ResolvedInfoReport += ResolvedInfoReport;
             SimpleLog.Log($"Communicator.Init.scanning", SimpleLog.Severity.Info);
@@ -266,9 +268,10 @@ namespace PMS105CL
 
                         if (devicesDic.TryGetValue(deviceId, out dev))
                         {
-                            /* next ~ we only update online state */
+                            /* next ~ we update online state; a screen met through GetScreenInfo is cleared once */
                             dev.isOnLine = b;
                             dev.deviveInfo = info;
+                            ClearDeviceOnce(deviceId);
                             // A device added through GetScreenInfo gets its callback confirmed
                             // here, and the list-changed event fires only when ConfirmCallbackOnce
                             // reports true.

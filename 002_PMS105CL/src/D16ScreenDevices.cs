@@ -35,11 +35,10 @@ namespace PMS105CL
             {
                 comMgr = new HDCommunicationManager();
             }
-            // Scanning starts before the handlers are attached, so any reports sent before line 44
-            // runs are not received.
-            comMgr.StartScanLANDevice();
+            // The handlers are attached before scanning starts, so the first reports are received.
             comMgr.MsgReport += MsgReport;
             comMgr.ResolvedInfoReport += ResolvedInfoReport;
+            comMgr.StartScanLANDevice();
 
             var sSwitchTimeInfo = new SwitchTimeInfo();
             LastXmlResponse.Add(sSwitchTimeInfo.SetSwitchTimeInfoToXml(""));
@@ -259,6 +258,8 @@ namespace PMS105CL
                         {
                             D16Info.isOnLine = isOnLine;
                             D16Info.deviveInfo = info;
+                            // A screen first met through GetScreenInfo is cleared now, once.
+                            ClearDeviceOnce(id);
 
                             // A known screen that goes online or offline again fires the change
                             // event only if the screen confirms a pending callback. This avoids
@@ -327,7 +328,7 @@ namespace PMS105CL
 
                                 if (isValid)
                                 {
-                                    if (Device.GetHFileType(fs.name) == HFileType.Invalid)
+                                    if (Device.GetHFileType(fs.name) != HFileType.Invalid)
                                     {
                                         string imgName = fs.name;
                                         // Names already in the list are skipped, so repeated file
@@ -552,7 +553,7 @@ namespace PMS105CL
 
         /// <summary>
         /// Asking about an unknown ID adds a placeholder with the callback. When the device later
-        /// reports online, MsgReport treats it as known, so that device is never cleared by
+        /// reports online, MsgReport treats it as known and clears it once through
         /// ClearDeviceOnce.
         /// </summary>
         public void GetScreenInfo(string screeID, Action<Object> callback)

@@ -210,11 +210,13 @@ namespace PMS105CL
                     // which parses as 60, so isZero is false.
                     cpt = reg.Replace(txt, "").Trim(); cpns = mat.Value;
 
-                    graphics.DrawString(cpt, fonts[i], new SolidBrush(fontColor), rtl ? tRowNum2 : tRowNum, format);
+                    using (SolidBrush textBrush = new SolidBrush(fontColor))
+                        graphics.DrawString(cpt, fonts[i], textBrush, rtl ? tRowNum2 : tRowNum, format);
                     // The number is always drawn in family 2 at the base size, whatever the row's
                     // font.
-                    Font fnt2college = new Font(privateFontCollection.Families[2], fnt.Size, FontStyle.Regular);
-                    graphics.DrawString(cpns, fnt2college, new SolidBrush(fontColor), rtl ? tRowNum : tRowNum2, format);
+                    using (Font fnt2college = new Font(privateFontCollection.Families[2], fnt.Size, FontStyle.Regular))
+                    using (SolidBrush numBrush = new SolidBrush(fontColor))
+                        graphics.DrawString(cpns, fnt2college, numBrush, rtl ? tRowNum : tRowNum2, format);
                     isZero = int.Parse(cpns) == 0;
                     // The signal is repainted for every numbered line, so the last count decides
                     // it.
@@ -238,6 +240,8 @@ namespace PMS105CL
                     }
                 }
             }
+            fonts[0].Dispose();
+            fonts[2].Dispose();
         }
         /// <summary>
         /// Paints the area white, then places two equal circles, one in each half. For a 128×44
@@ -343,13 +347,15 @@ namespace PMS105CL
                 // Drawing the bitmap onto its own surface shifts the whole image by allMargin:
                 // right for English, left for Arabic.
                 graphics.DrawImage(devCnx, new Point(allMargin, 0));
-                graphics.FillRectangle(brush, new Rectangle(0, allMargin, 0, height));
+                graphics.FillRectangle(brush, new Rectangle(0, 0, allMargin, height));
             }
             else
             {
                 graphics.DrawImage(devCnx, new Point(-1 * allMargin, 0));
-                graphics.FillRectangle(brush, new Rectangle(width - allMargin, width - 1, (width - allMargin), height));
+                graphics.FillRectangle(brush, new Rectangle(width - allMargin, 0, allMargin, height));
             }
+            fntX.Dispose();
+            brush.Dispose();
         }
 
         /// <summary>
