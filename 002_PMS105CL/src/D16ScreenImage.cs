@@ -106,9 +106,9 @@ namespace PMS105CL
         }
         public void Clear()
         {
-            SolidBrush brush = new SolidBrush(Color.Black);
             Rectangle rectt = new Rectangle(0, 0, width, height);
-            graphics.FillRectangle(brush, rectt);
+            using (SolidBrush brush = new SolidBrush(Color.Black))
+                graphics.FillRectangle(brush, rectt);
         }
 
         /// <summary>
@@ -236,7 +236,8 @@ namespace PMS105CL
                     }
                     else
                     {
-                        graphics.DrawString(cpt, fonts[i], new SolidBrush(fontColor), trect, format);
+                        using (SolidBrush textBrush = new SolidBrush(fontColor))
+                            graphics.DrawString(cpt, fonts[i], textBrush, trect, format);
                     }
                 }
             }
@@ -276,6 +277,7 @@ namespace PMS105CL
                 var rymos = r * (float)Math.Cos(rtparam); var rsmos = r * (float)Math.Sin(rtparam);
                 PointF p1 = new System.Drawing.PointF(rx + rymos, ry - rsmos), p2 = new System.Drawing.PointF(rx - rymos, ry + rsmos);
                 graphics.DrawLine(p, p1, p2);
+                p.Dispose();
             }
             else
             {
@@ -289,6 +291,8 @@ namespace PMS105CL
                 var points = CalculateArrowPoints(center, diam);
                 g.FillPolygon(brush, points);
                 g.DrawPolygon(pen, points);
+                pen.Dispose();
+                brush.Dispose();
             }
         }
         /// <summary>
@@ -320,7 +324,8 @@ namespace PMS105CL
         /// </summary>
         private void DrawStatisticsScreen(string text, int fontSize, Color fontColor, int tempId, int allMargin, Font fnt, StringFormat format, Rectangle tRow)
         {
-            graphics.DrawString(text, fnt, new SolidBrush(fontColor), tRow, format);
+            using (SolidBrush textBrush = new SolidBrush(fontColor))
+                graphics.DrawString(text, fnt, textBrush, tRow, format);
             if (tempId > -1)
             {
                 AdjustNums(text, fontSize, fontColor, tempId, allMargin, fnt, format, tRow);
@@ -376,8 +381,10 @@ namespace PMS105CL
                 rt.Y = rt.Y + (rt.Height - lnWidth) / 2;
                 rt.Height = lnWidth;
                 rt.Width = width - (allMargin * 2);
-                graphics.FillRectangle(new SolidBrush(fontColor), rt);
-                graphics.DrawLine(new Pen(fontColor, lnWidth), new Point(sepX, lnInfo.Recangle.Y), new Point(sepX, lnInfo.Recangle.Y + lnInfo.Recangle.Height));
+                using (SolidBrush ruleBrush = new SolidBrush(fontColor))
+                    graphics.FillRectangle(ruleBrush, rt);
+                using (Pen sepPen = new Pen(fontColor, lnWidth))
+                    graphics.DrawLine(sepPen, new Point(sepX, lnInfo.Recangle.Y), new Point(sepX, lnInfo.Recangle.Y + lnInfo.Recangle.Height));
             }
         }
         /// <summary>
@@ -426,8 +433,10 @@ namespace PMS105CL
 
                 Rectangle rtArabic = new Rectangle(numRect.X + (numRect.Width - textWidth), numInfo.Recangle.Y, Math.Max(numRect.Width, textWidth), numInfo.Recangle.Height);
                 // Colours cycle White, LightGreen, Fuchsia in the order the numbers appear.
-                graphics.DrawString(num, fntX, new SolidBrush(numInfo.Color), rtArabic);
-                graphics.DrawLine(new Pen(fontColor, lnWidth), new Point(sepX, rtArabic.Y), new Point(sepX, rtArabic.Y + rtArabic.Height));
+                using (SolidBrush numBrush = new SolidBrush(numInfo.Color))
+                    graphics.DrawString(num, fntX, numBrush, rtArabic);
+                using (Pen sepPen = new Pen(fontColor, lnWidth))
+                    graphics.DrawLine(sepPen, new Point(sepX, rtArabic.Y), new Point(sepX, rtArabic.Y + rtArabic.Height));
             }
             return sepX;
         }
