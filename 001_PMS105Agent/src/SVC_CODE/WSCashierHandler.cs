@@ -13,7 +13,7 @@ namespace PMS105Agent.SVC_CODE
 {
     public class WSCashierHandler
     {
-        private const byte ACTION_CREDIT = 1;
+        private const byte ACTION_ENTER = 1;
         private const byte ACTION_PAY = 2;
         private const byte ACTION_EXIT = 3;
         private const byte ACTION_REFUND = 5;
@@ -51,7 +51,7 @@ namespace PMS105Agent.SVC_CODE
                 line.username = a.modified_by ?? "";
                 switch (a.action)
                 {
-                    case ACTION_CREDIT:
+                    case ACTION_ENTER:
                         line.enter_at = Common.PMS_To_UTC_UnixTimeSeconds(a.modification_date);
                         break;
 
@@ -120,8 +120,8 @@ namespace PMS105Agent.SVC_CODE
             if (cn != null)
             {
                 bool isMember = cp.IsMember(cn.card);
-                string qString = cn.card.ToString();
-                string productName = Dispenser.config.companyName;
+                string ticketID = cn.card.ToString();
+                string companyName = Dispenser.config.companyName;
                 string subName = $"{Dispenser.config.subName}{cn.card}";
                 var culture = new CultureInfo("en-US");
                 string dTime = isMember ?
@@ -129,7 +129,7 @@ namespace PMS105Agent.SVC_CODE
                     Common.datetime_from_identifier(cn.card).ToString("MMM dd, yyyy  HH:mm:ss", culture);
                 string note = Dispenser.config.note;
                 string url = Dispenser.config.url;
-                SDK.PrintTicket(ctrlIP, qString, productName, subName, dTime, note, url);
+                SDK.PrintTicket(ctrlIP, ticketID, companyName, subName, dTime, note, url);
                 return "ok";
             }
             return "none";
@@ -155,7 +155,7 @@ namespace PMS105Agent.SVC_CODE
             node.hours = Common.hours(card.card);
             SQLiteActionProvider ap = new SQLiteActionProvider();
             int last = ap.CardLastAction(card);
-            if (last == ACTION_CREDIT)
+            if (last == ACTION_ENTER)
             {
                 var tc = Tariff.CalcTicketCostByCard(node.card);
                 node.due_money = tc.cost;
@@ -233,7 +233,7 @@ namespace PMS105Agent.SVC_CODE
                 int last = sa.CardLastAction(c);
                 if (last == ACTION_PAY || last == ACTION_EXIT)
                     return $"Pay again refused ({tkt} {ammount})";
-                else if (last != ACTION_CREDIT)
+                else if (last != ACTION_ENTER)
                     return $"Entrance problem of ticket ({tkt} {ammount}), review loop!";
                 SQLiteCreditProvider sc = new SQLiteCreditProvider();
                 CreditNode cr = sc.GetLastCreditOfCard(card);
@@ -390,8 +390,7 @@ namespace PMS105Agent.SVC_CODE
             UserNode u = new UserNode();
             if (!request.IsNullOrEmpty())
             {
-                string password = request;
-                u = new SQLiteUserProvider().GetUserByName(password);
+                u = new SQLiteUserProvider().GetUserByName(request);
             }
             return u.JsonStringfy();
         }
@@ -435,16 +434,15 @@ namespace PMS105Agent.SVC_CODE
             return dbUser.JsonStringfy();
         }
         /// --------- mange reserved cards
-        public string IsReservedIntersected(string jsonUserBase64, UserNode authUser)
+        public string IsReservedIntersected(string jsonReservedCardBase64, UserNode authUser)
         {
-            ReservedCardNode rCard = jsonUserBase64.ToNode<ReservedCardNode>();
+            ReservedCardNode rCard = jsonReservedCardBase64.ToNode<ReservedCardNode>();
             bool rIntersect = new SQLiteReservedCardProvider().IsIntersectedWithAny(rCard);
             return $"{rIntersect}";
         }
         public string GetReservedCard(uint card, UserNode authUser)
         {
-            ReservedCardNode rc = new ReservedCardNode();
-            rc = new SQLiteReservedCardProvider().GetReservedByCard(card);
+            ReservedCardNode rc = new SQLiteReservedCardProvider().GetReservedByCard(card);
             return rc.JsonStringfy();
         }
         public string GetReservedCards(UserNode authUser)
@@ -456,10 +454,10 @@ namespace PMS105Agent.SVC_CODE
                 rcMs.rCards.Add(m.GetGVVersion());
             return rcMs.JsonStringfy();
         }
-        public string SaveReservedCard(string jsonUserBase64, UserNode authUser)
+        public string SaveReservedCard(string jsonReservedCardBase64, UserNode authUser)
         {
             SQLiteReservedCardProvider rp = new SQLiteReservedCardProvider();
-            ReservedCardNode rCard = jsonUserBase64.ToNode<ReservedCardNode>();
+            ReservedCardNode rCard = jsonReservedCardBase64.ToNode<ReservedCardNode>();
             ReservedCardNode dbRCard = rp.GetReservedByID(rCard.id);
             dbRCard.card_from = rCard.card_from;
             dbRCard.card_to = rCard.card_to;

@@ -137,25 +137,25 @@ namespace PMS105Agent.SVC_CODE
                     handler.Confirm(protocol.Message);
                     break;
                 case "cashier":
-                    var ctnr = args[1];
-                    var crlvl = args[2];
-                    rslt = Program.Agent.Server.CashierHandler.Cashier(authUser, ctnr, crlvl);
+                    var ticket = args[1];
+                    var step = args[2];
+                    rslt = Program.Agent.Server.CashierHandler.Cashier(authUser, ticket, step);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
                 case "paycashier":
-                    var paüctnr = args[1];
-                    var paycrlvl = args[2];
-                    var paytotpayable = args[3];
-                    var paytotpaid = args[4];
-                    rslt = Program.Agent.Server.CashierHandler.PayCashier(paüctnr, paycrlvl, paytotpayable, paytotpaid, authUser);
+                    var payTicket = args[1];
+                    var payAmount = args[2];
+                    var payFin = args[3];
+                    var payFinReason = args[4];
+                    rslt = Program.Agent.Server.CashierHandler.PayCashier(payTicket, payAmount, payFin, payFinReason, authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
                 case "refundcashier":
-                    var rfctnr = args[1];
-                    var rfcrlvl = args[2];
-                    rslt = Program.Agent.Server.CashierHandler.RefundCashier(rfctnr, rfcrlvl, authUser);
+                    var refundTicket = args[1];
+                    var refundAmount = args[2];
+                    rslt = Program.Agent.Server.CashierHandler.RefundCashier(refundTicket, refundAmount, authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
@@ -216,8 +216,8 @@ namespace PMS105Agent.SVC_CODE
                     handler.Confirm(protocol.Message);
                     break;
                 case "getcredits":
-                    var mberid = args[1];
-                    rslt = Program.Agent.Server.CashierHandler.GetCredits(uint.Parse(mberid), authUser);
+                    var memberCard = args[1];
+                    rslt = Program.Agent.Server.CashierHandler.GetCredits(uint.Parse(memberCard), authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
@@ -245,31 +245,31 @@ namespace PMS105Agent.SVC_CODE
                     handler.Confirm(protocol.Message);
                     break;
                 case "ticket_history":
-                    int page;
-                    if (args.Length < 2 || !int.TryParse(args[1], out page))
-                        page = 1;
-                    rslt = Program.Agent.Server.CashierHandler.TicketHistory(page, authUser);
+                    int days;
+                    if (args.Length < 2 || !int.TryParse(args[1], out days))
+                        days = 1;
+                    rslt = Program.Agent.Server.CashierHandler.TicketHistory(days, authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
                 case "member_history":
-                    int mpage;
-                    if (args.Length < 2 || !int.TryParse(args[1], out mpage))
-                        mpage = 1;
-                    rslt = Program.Agent.Server.CashierHandler.MemberHistory(mpage, authUser);
+                    int memberDays;
+                    if (args.Length < 2 || !int.TryParse(args[1], out memberDays))
+                        memberDays = 1;
+                    rslt = Program.Agent.Server.CashierHandler.MemberHistory(memberDays, authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
                 case "ticket":
-                    var uid = args[1];
-                    rslt = Program.Agent.Server.CashierHandler.Ticket(uid, authUser);
+                    var ticketId = args[1];
+                    rslt = Program.Agent.Server.CashierHandler.Ticket(ticketId, authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
                 case "print":
-                    var operApi = args[1];
-                    var puid = args[2];
-                    rslt = Program.Agent.Server.CashierHandler.PrintTicket(operApi, puid, authUser);
+                    var printTicket = args[1];
+                    var printCtrlIP = args[2];
+                    rslt = Program.Agent.Server.CashierHandler.PrintTicket(printTicket, printCtrlIP, authUser);
                     protocol.response = rslt;
                     handler.Confirm(protocol.Message);
                     break;
