@@ -247,7 +247,7 @@ namespace PMS105Agent
 
     protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
     {
-      SimpleLog.Log(string.Format("Take care of this: a power event ({0}) has been catched.", (object) powerStatus));
+      SimpleLog.Log(string.Format("Take care of this: a power event ({0}) has been catched.", powerStatus));
       switch (powerStatus)
       {
         case PowerBroadcastStatus.Suspend:
@@ -260,7 +260,7 @@ namespace PMS105Agent
 
     private void OnPowerModeChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e)
     {
-      SimpleLog.Log(string.Format("Take care of this: the power mode has changed into ({0}).", (object) e.Mode));
+      SimpleLog.Log(string.Format("Take care of this: the power mode has changed into ({0}).", e.Mode));
       if (e.Mode != Microsoft.Win32.PowerModes.Resume)
         return;
       this.RestartServiceProcesses();
@@ -280,7 +280,7 @@ namespace PMS105Agent
       {
         this.bootingTimer.Stop();
         this.bootingTimer.Close();
-        this.bootingTimer = (System.Timers.Timer) null;
+        this.bootingTimer = null;
         this.InitAgent();
         // Power-mode changes are watched only after initialisation has been launched.
         Microsoft.Win32.SystemEvents.PowerModeChanged += new Microsoft.Win32.PowerModeChangedEventHandler(this.OnPowerModeChanged);
@@ -297,7 +297,7 @@ namespace PMS105Agent
 
     private void InitializeComponent(string name)
     {
-      this.components = (IContainer) new Container();
+      this.components = new Container();
       this.ServiceName = name;
     }
   }

@@ -33,7 +33,7 @@ namespace PMS105Agent
       // Registered before the service runs so failures on background threads are logged and lead
       // to a restart.
       AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(Agent_UnhandledException);
-      ServicesToRun = (ServiceBase[]) new PMS105Agent[1]{ new PMS105Agent() };
+      ServicesToRun = new PMS105Agent[1]{ new PMS105Agent() };
       ServiceBase.Run(ServicesToRun);
       SimpleLog.Log("Main end.");
     }

@@ -53,7 +53,7 @@ namespace PMS105Agent.SVC_CODE
     public void fEnterICCard(uint dwUser, ref ENTERED_IC_CARD_MSG p_entered_ic_msg)
     {
       SimpleLog.Log("IC card entry information - the returned data is【" +
-                                                   (object) p_entered_ic_msg.ReaderID + "||" +
+                                                   p_entered_ic_msg.ReaderID + "||" +
                                                    p_entered_ic_msg.CardID?.ToString() + "||卡类型" +
                                                    p_entered_ic_msg.CardType.ToString() + "】");
     }
@@ -61,7 +61,7 @@ namespace PMS105Agent.SVC_CODE
     public void fExitedICCard(uint dwUser, ref EXITED_IC_CARD_MSG p_exited_ic_msg)
     {
       SimpleLog.Log("IC card entry information - the returned data is【" +
-                                                   (object) p_exited_ic_msg.ReaderID + "||" +
+                                                   p_exited_ic_msg.ReaderID + "||" +
                                                    p_exited_ic_msg.CardID?.ToString() + "||卡类型：" +
                                                    p_exited_ic_msg.CardType.ToString() + "||入场时间：" +
                                                    p_exited_ic_msg.EnterTime?.ToString() + "||出场时间：" +
@@ -88,7 +88,7 @@ namespace PMS105Agent.SVC_CODE
       ref RS232_RECEIVED_DATA_MSG p_rs232_msg)
     {
       SimpleLog.Log("The controller uploads the data received by the serial port -- the data returned is【" +
-                                                   (object) p_rs232_msg.ReaderNum + "||" + p_rs232_msg.RevData?.ToString() + "】");
+                                                   p_rs232_msg.ReaderNum + "||" + p_rs232_msg.RevData?.ToString() + "】");
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ namespace PMS105Agent.SVC_CODE
       SimpleLog.Log("PMS105Server.MigrateDB.");
       try
       {
-        ((DataAccess)new SQLiteUserProvider()).MigrateDB();
+        new SQLiteUserProvider().MigrateDB();
       }
       catch (Exception ex)
       {

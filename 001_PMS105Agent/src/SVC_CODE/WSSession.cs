@@ -80,8 +80,7 @@ namespace PMS105Agent.SVC_CODE
             {
                 if (!e.IsBinary && e.IsText)
                 {
-                    string data = e.Data;
-                    WSSessionCmds.Process(this, data);
+                    WSSessionCmds.Process(this, e.Data);
                 }
             }
             catch (Exception exc)

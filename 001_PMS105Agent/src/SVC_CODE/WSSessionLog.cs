@@ -85,9 +85,9 @@ namespace PMS105Agent.SVC_CODE
                     SessionsProxy.Broadcast(msg);
                 }
             }
-            catch (Exception X)
+            catch (Exception exc)
             {
-                SimpleLog.Log(X);
+                SimpleLog.Log(exc);
                 lock (postbondMsg) postbondMsg.Add(msg);
             }
         }
