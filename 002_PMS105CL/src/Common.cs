@@ -142,8 +142,7 @@ namespace PMS105CL
                 // RawFormat keeps the image's encoded format (for example GIF or PNG) instead of
                 // re-encoding as bitmap.
                 img.Save(ms, img.RawFormat);
-                byte[] bytes = ms.ToArray();
-                return Encoding.ASCII.GetString(bytes);
+                return Encoding.ASCII.GetString(ms.ToArray());
             }
         }
 
@@ -178,8 +177,7 @@ namespace PMS105CL
         {
             byte[] bytes = Encoding.ASCII.GetBytes(ascii);
 
-            MemoryStream ms = new MemoryStream(bytes);
-            return Image.FromStream(ms);
+            return Image.FromStream(new MemoryStream(bytes));
         }
 
 
@@ -281,9 +279,7 @@ namespace PMS105CL
             }
             // A Local-kind DateTime makes DateTimeOffset use the machine's offset, not the site
             // zone's offset.
-            DateTimeOffset dateTimeOffset = new DateTimeOffset(localTime);
-
-            return dateTimeOffset.ToUnixTimeSeconds();
+            return new DateTimeOffset(localTime).ToUnixTimeSeconds();
         }
 
         public static DateTime PMS_LocalTimeFromUnix(Int64 unixTime)
@@ -312,16 +308,12 @@ namespace PMS105CL
                 // hour is added to the local result instead.
                 if (localTime.Hour == offset.UtcDateTime.AddHours(isDst ? 2 : 0).Hour)
                 {
-                    long hourCorrection = 1;
-
-                    localTime = localTime.AddHours((double)hourCorrection);
+                    localTime = localTime.AddHours(1);
                 }
             }
 
 
-            localTime = DateTime.SpecifyKind(localTime, DateTimeKind.Local);
-
-            return localTime;
+            return DateTime.SpecifyKind(localTime, DateTimeKind.Local);
         }
 
 
@@ -348,8 +340,7 @@ namespace PMS105CL
         /// </summary>
         public static UInt32 identifier(DateTime dt)
         {
-            DateTime refrence = RefrenceTime;
-            TimeSpan span = dt - refrence;
+            TimeSpan span = dt - RefrenceTime;
 
 
 
@@ -357,11 +348,11 @@ namespace PMS105CL
 
             // The seconds term reads DateTime.Now even when dt is another time. A dt before
             // RefrenceTime gives a negative value before this cast.
-            UInt32 minutes = (UInt32)(span.TotalMinutes * 10 + DateTime.Now.Second / 10);
+            UInt32 id = (UInt32)(span.TotalMinutes * 10 + DateTime.Now.Second / 10);
             // A repeated value is bumped by one unit, which is one tenth of a minute.
-            minutes = minutes == lastIdentifier ? minutes + 1 : minutes;
-            lastIdentifier = minutes;
-            return minutes;
+            id = id == lastIdentifier ? id + 1 : id;
+            lastIdentifier = id;
+            return id;
         }
 
 
@@ -373,36 +364,28 @@ namespace PMS105CL
         /// </summary>
         public static UInt32 identifier_after(DateTime dt, Int32 days)
         {
-            DateTime refrence = RefrenceTime;
-
-            UInt32 minutes = (UInt32)((dt.AddDays(days) - refrence).TotalMinutes * 10 + DateTime.Now.Second / 10);
-
-            return minutes;
+            return (UInt32)((dt.AddDays(days) - RefrenceTime).TotalMinutes * 10 + DateTime.Now.Second / 10);
 
         }
 
         public static UInt32 identifier_before(DateTime dt, Int32 days)
         {
-            DateTime refrence = RefrenceTime;
-
-            UInt32 minutes = (UInt32)((dt.Subtract(new TimeSpan(days, 0, 0, 0)) - refrence).TotalMinutes * 10 + DateTime.Now.Second / 10);
-
-            return minutes;
+            return (UInt32)((dt.Subtract(new TimeSpan(days, 0, 0, 0)) - RefrenceTime).TotalMinutes * 10 + DateTime.Now.Second / 10);
 
         }
 
 
 
         /// <summary>
-        /// 600 identifier units make one hour. For example, h 930 units ago gives 1 hour with a
+        /// 600 identifier units make one hour. For example, an id 930 units ago gives 1 hour with a
         /// remainder of 330, and an extra hour is added when the remainder exceeds
         /// Tariff.AllowanceFreeMin. The remainder is in tenths of a minute.
         /// </summary>
-        public static UInt32 hours(UInt32 h)
+        public static UInt32 hours(UInt32 id)
         {
             // identifier() is called twice here, and each call can update lastIdentifier.
-            UInt32 hours = (identifier() - h) / 600;
-            UInt32 minutes = (identifier() - h) % 600;
+            UInt32 hours = (identifier() - id) / 600;
+            UInt32 minutes = (identifier() - id) % 600;
             return hours + (minutes > Tariff.AllowanceFreeMin ? (UInt32)1 : 0);
         }
 
@@ -424,8 +407,7 @@ namespace PMS105CL
         {
             // Integer division drops the sub-minute part. For example, id 1234 gives 123 * 60 =
             // 7380 seconds.
-            Int64 sec = id / 10 * 60;
-            return RefrenceTime.AddSeconds(sec);
+            return RefrenceTime.AddSeconds(id / 10 * 60);
         }
 
         public static DateTime datetime_from_seconds(Int64 sec) => RefrenceTime.AddSeconds(sec);
@@ -462,9 +444,8 @@ namespace PMS105CL
 
         public static String getLocalIP()
         {
-            String hostaName = Dns.GetHostName();
             String ip = "127.0.0.1";
-            foreach (IPAddress address in Dns.GetHostAddresses(hostaName))
+            foreach (IPAddress address in Dns.GetHostAddresses(Dns.GetHostName()))
             {
                 ip = address.ToString();
             }
@@ -524,40 +505,40 @@ namespace PMS105CL
             string msg = "";
             switch (number)
             {
-                case 1://PARAMETER_ERROR:
+                case (byte)API.TCP102_ERR.PARAMETER:
                     msg = "Parameter error.";
                     break;
-                case 2:
+                case (byte)API.TCP102_ERR.WSASTARTUP:
                     msg = "Can't start Windows Asynchronous Socket.";
                     break;
-                case 3:
+                case (byte)API.TCP102_ERR.GET_HOST_NAME:
                     msg = "Can't get host name.";
                     break;
-                case 4:
+                case (byte)API.TCP102_ERR.GET_SOCKET:
                     msg = "Acquire socket fail from your system.";
                     break;
-                case 5:
+                case (byte)API.TCP102_ERR.OPEN_PORT:
                     msg = "Can't open the port 8008 of your system.Maybe the 8008 port has been opened by other application.";
                     break;
-                case 6:
+                case (byte)API.TCP102_ERR.LISTEN_PORT:
                     msg = "Can't listen the port 8008 of your system.";
                     break;
-                case 7:
+                case (byte)API.TCP102_ERR.START_SERVER:
                     msg = "Create server thread fail.This server thread used to listen 8008 port and receive data when TCP102 conrtoller send data to PC automatically.";
                     break;
-                case 8:
+                case (byte)API.TCP102_ERR.CONNECT_TMO:
                     msg = "Connect to controller timeout.";
                     break;
-                case 9:
+                case (byte)API.TCP102_ERR.ACCEPT_ASK:
                     msg = "Can't receive Response from controller.The TCP102 should send a Response to PC when it received and execute a command.";
                     break;
-                case 10:
+                case (byte)API.TCP102_ERR.ASK_CHECK:
                     msg = "The Response received from controller Check Error.";
                     break;
-                case 11:
+                case (byte)API.TCP102_ERR.SOCKET_SEND:
                     msg = "Send data to TCP102 controller fail.";
                     break;
-                case 12:
+                case (byte)API.TCP102_ERR.CTR_EXE_CMD_FAIL:
                     msg = "Controller can't execute the command.Maybe parameter of the command wrong.";
                     break;
             }
@@ -643,8 +624,7 @@ namespace PMS105CL
             byte[] returnBytes = new byte[hex.Length / 2];
             for (int i = 0; i < returnBytes.Length; i++)
             {
-                int dec = Convert.ToInt32(hex.Substring(i * 2, 2), 16);
-                returnBytes[i] = (byte)dec;
+                returnBytes[i] = (byte)Convert.ToInt32(hex.Substring(i * 2, 2), 16);
             }
             return returnBytes;
         }

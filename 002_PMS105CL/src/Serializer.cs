@@ -35,9 +35,9 @@ namespace PMS105CL
 			return (Serializer<T>)dataContractJsonSerializer.ReadObject(memoryStream);
 		}
 
-		public static Serializer<T> Parse(byte[] jsonStr, List<Type> knowns)
+		public static Serializer<T> Parse(byte[] jsonBytes, List<Type> knowns)
 		{
-			MemoryStream stream = new MemoryStream(jsonStr);
+			MemoryStream stream = new MemoryStream(jsonBytes);
 			stream.Position = 0L;
 			DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(Serializer<T>), knowns);
 			return (Serializer<T>)dataContractJsonSerializer.ReadObject(stream);

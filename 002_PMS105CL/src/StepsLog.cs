@@ -12,7 +12,7 @@ namespace PMS105CL
     /// <summary>
     /// Clear resets the array but not last, so Steps keeps its earlier length after a Clear.
     /// </summary>
-    public void Clear() => System.Array.Clear((System.Array) this.steps, 0, 50);
+    public void Clear() => System.Array.Clear(this.steps, 0, 50);
 
     public void Step(int num)
     {

@@ -32,9 +32,7 @@ namespace PMS105CL
             var sr = new StreamReader(ms);
 
             if (!returnBase64) return sr.ReadToEnd();
-            var buf = sr.ReadToEnd();
-
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(buf));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(sr.ReadToEnd()));
         }
 
         public static T ToNode<T>(this string buf, bool isBase64 = true)
