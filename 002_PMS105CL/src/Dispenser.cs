@@ -125,14 +125,14 @@ namespace PMS105CL
         {
             string dispIP = Common.ipStr(p_io_state_msg.ControllerIP);
             bool gateEnter = false;
-            // ri is true when the gate bit is high, meaning this controller is an entrance.
-            bool ri = SDK.IO_DATA[(int)IOData.MACHINE_GATE].IsBitHigh(Common.pack(p_io_state_msg.IO_Data));
+            // isEntranceGate is true when the gate bit is high, meaning this controller is an entrance.
+            bool isEntranceGate = SDK.IO_DATA[(int)IOData.MACHINE_GATE].IsBitHigh(Common.pack(p_io_state_msg.IO_Data));
             if (gateDirection.TryGetValue(Common.ipStr(p_io_state_msg.ControllerIP), out gateEnter))
             {
-                gateDirection[Common.ipStr(p_io_state_msg.ControllerIP)] = ri;
+                gateDirection[Common.ipStr(p_io_state_msg.ControllerIP)] = isEntranceGate;
             }
             else
-                gateDirection.Add(Common.ipStr(p_io_state_msg.ControllerIP), ri);
+                gateDirection.Add(Common.ipStr(p_io_state_msg.ControllerIP), isEntranceGate);
             // Acts only on the button edge: the bit must have changed and now be high, so holding
             // the button does not print again.
             if (SDK.IO_DATA[(int)IOData.PICK_TICKET_BUTTON].IsBitHigh(Common.pack(p_io_state_msg.ChangeBitBytes))
@@ -154,11 +154,11 @@ namespace PMS105CL
                             CardNode cardNode = new CardNode(p_io_state_msg);
                             cardNode.card = Common.identifier();
                             cardNode.plate = Plate.ReadPlateNumber(cardNode);
-                            CultureInfo cultureEgypt = new CultureInfo("en-US");
+                            CultureInfo cultureInfo = new CultureInfo("en-US");
                             var barcode = cardNode.card.ToString();
                             var companyName = config.companyName;
                             var subName = $"{config.subName}{cardNode.card}";
-                            var printDateTime = DateTime.Now.ToString("MMM dd, yyyy HH:mm:ss", cultureEgypt);
+                            var printDateTime = DateTime.Now.ToString("MMM dd, yyyy HH:mm:ss", cultureInfo);
                             var note = config.note;
                             var url = config.url;
                             SDK.PrintTicket(dispIP, barcode, companyName, subName, printDateTime, note, url);
@@ -209,13 +209,13 @@ namespace PMS105CL
                     SDK.SetTime(dispIP, DateTime.Now);
                     // ProcessVIP runs first so that a subscriber matched by plate skips the ticket
                     // prompt.
-                    ProcessVIP(p_io_state_msg, ri);
+                    ProcessVIP(p_io_state_msg, isEntranceGate);
                     if (!IsVipAction_Get(dispIP))
                     {
                         // Non-subscriber on arrival: ticket issue is allowed only at an entrance
                         // gate; exit gates play the welcome voice and wait for a card.
                         SDK.StopBarrier(dispIP);
-                        if (ri)
+                        if (isEntranceGate)
                         {
                             SDK.PlayVoice(dispIP, new List<byte>(new byte[] { (byte)Voice.PRSS_BUTTON }));
                             AllowIssueTicket_Set(dispIP, true);
@@ -424,11 +424,11 @@ namespace PMS105CL
                 }
                 else
                 {
-                    // Known members who are not active hear these raw voice codes before the
-                    // visitor messages.
+                    // Known members who are not active hear the card expiry and charge voices
+                    // before the visitor messages.
                     if (!memberNode.IsNew)
                     {
-                        SDK.PlayVoice(dispIP, new List<byte>(new byte[] { 43, 46 }));
+                        SDK.PlayVoice(dispIP, new List<byte>(new byte[] { (byte)VOICE.card_expiry, (byte)VOICE.charge }));
                     }
                     if (LastIssuedCard_Get(dispIP) is null)
                     {
@@ -462,8 +462,8 @@ namespace PMS105CL
         {
             if (member.IsNew)
                 return false;
-            SQLiteCreditProvider card = new SQLiteCreditProvider();
-            CreditNode creditNode = card.GetLampsumCreditOfCard(member.card);
+            SQLiteCreditProvider credit = new SQLiteCreditProvider();
+            CreditNode creditNode = credit.GetLampsumCreditOfCard(member.card);
             return !(creditNode is null) && creditNode.IsActive;
         }
 
@@ -476,7 +476,7 @@ namespace PMS105CL
             id |= (uint)cardMsg.CardID[2] << 16;
             id |= (uint)cardMsg.CardID[1] << 8;
             id |= (uint)cardMsg.CardID[0];
-            SQLiteCardProvider product = new SQLiteCardProvider();
+            SQLiteCardProvider cardProvider = new SQLiteCardProvider();
             SQLiteActionProvider action = new SQLiteActionProvider();
             SQLiteMemberProvider mp = new SQLiteMemberProvider();
             MemberNode memberNode = mp.GetMemberByCard(id);
@@ -510,7 +510,7 @@ namespace PMS105CL
                     {
                         // can exit at any time without payment
                         SDK.OpenBarrier(dispIP, true);
-                        product.AddOrUpdateCard(cardNode, BizObject.CurrentUser);
+                        cardProvider.AddOrUpdateCard(cardNode, BizObject.CurrentUser);
                         ActionNode actionNode = new ActionNode(cardNode.card, ActionNode.ACTION_EXITED);
                         action.AddOrUpdate(actionNode, BizObject.CurrentUser);
 
@@ -525,7 +525,7 @@ namespace PMS105CL
             }
             else
             {
-                CardNode cardNode = product.GetCardByID(id);
+                CardNode cardNode = cardProvider.GetCardByID(id);
                 if (cardNode == null || cardNode.IsNew)
                 {
                     SDK.PlayVoice(dispIP, new List<byte>(new byte[] { (byte)Voice.GOODBYE }));
@@ -545,7 +545,7 @@ namespace PMS105CL
                     else
                     {
                         SDK.OpenBarrier(dispIP, true);
-                        product.AddOrUpdateCard(cardNode, BizObject.CurrentUser);
+                        cardProvider.AddOrUpdateCard(cardNode, BizObject.CurrentUser);
                         ActionNode actionNode = new ActionNode(cardNode.card, ActionNode.ACTION_EXITED);
                         action.AddOrUpdate(actionNode, BizObject.CurrentUser);
 

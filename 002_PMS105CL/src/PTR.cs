@@ -11,9 +11,9 @@ namespace PMS105CL
         private static Dictionary<string, IntPtr> dic = new Dictionary<string, IntPtr>();
         static PTR()
         {
-            AppDomain.CurrentDomain.ProcessExit += Destructor;
+            AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
         }
-        private static void Destructor(object sender, System.EventArgs e)
+        private static void OnProcessExit(object sender, System.EventArgs e)
         {
             FreeAll();
         }
@@ -31,10 +31,10 @@ namespace PMS105CL
             {
                 Marshal.WriteByte(ptr, i, 0x00);
             }
-            Encoding arsen = Encoding.ASCII;
+            Encoding ascii = Encoding.ASCII;
             Encoding unicode = Encoding.Unicode;
             byte[] converted = unicode.GetBytes(text);
-            Marshal.Copy(Encoding.Convert(unicode, arsen, converted), 0, ptr, text.Length);
+            Marshal.Copy(Encoding.Convert(unicode, ascii, converted), 0, ptr, text.Length);
             dic[name] = ptr;
             return (char*)ptr.ToPointer();
         }

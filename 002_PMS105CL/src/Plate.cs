@@ -66,7 +66,7 @@ namespace PMS105CL
         /// </summary>
         private static string Random(uint card)
         {
-            string[] plateStates = new string[]
+            string[] plateLetters = new string[]
             {
                 "ب ط ل",
                 "ر ع د",
@@ -86,7 +86,7 @@ namespace PMS105CL
             // Overwrites any existing image for this card.
             File.Copy(plateSrc, plateDst, true);
 
-            return string.Format("{0} | {1:D3}", plateStates[rnd % plateStates.Count()], rnd);
+            return string.Format("{0} | {1:D3}", plateLetters[rnd % plateLetters.Count()], rnd);
         }
     }
 }

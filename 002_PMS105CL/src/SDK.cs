@@ -75,10 +75,10 @@ namespace PMS105CL
             StringBuilder builder = new StringBuilder(20);
             ret = API.TCP105_GetHostIP(builder, netMaskIP);
 
-            string ret2 = builder.ToString();
-            SimpleLog.Log("GetHostIP(mask:" + netMaskIP + ").Return(ip:" + ret2 + ") " + Common.getErrorMessage(ret));
+            string hostIP = builder.ToString();
+            SimpleLog.Log("GetHostIP(mask:" + netMaskIP + ").Return(ip:" + hostIP + ") " + Common.getErrorMessage(ret));
 
-            return ret2;
+            return hostIP;
         }
 
         public unsafe static double GetDllVersion() //%.2 double precision issue
@@ -213,8 +213,8 @@ namespace PMS105CL
 
             API.STRUCT_RD_IC card = new API.STRUCT_RD_IC();
 
-            card.ReaderNum = Convert.ToByte(reader);   //从1开始
-            card.SectorNum = Convert.ToByte(sector);   //1-15
+            card.ReaderNum = reader;   //从1开始
+            card.SectorNum = sector;   //1-15
             card.Key = new byte[6] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };    //初始密码,固定,不会改动
 
             ret = API.TCP105_ReadICCard(ctr_ip, PMS105.SEQ_FIRST, 5, ref card);
@@ -237,22 +237,22 @@ namespace PMS105CL
         {
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
-            API.STRUCT_WR_IC wevt_wr_ic = new API.STRUCT_WR_IC();
-            wevt_wr_ic.ReaderNum = reader;   //从1开始
-            wevt_wr_ic.CardID = card;  //0-9
-            wevt_wr_ic.SectorNum = sector;   //1-15
-            wevt_wr_ic.Key = new byte[6] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };    //初始密码,固定,不会改动
-            wevt_wr_ic.Block0Data = new byte[16];
-            wevt_wr_ic.Block1Data = new byte[16];
-            wevt_wr_ic.Block2Data = new byte[16];
+            API.STRUCT_WR_IC wr_ic = new API.STRUCT_WR_IC();
+            wr_ic.ReaderNum = reader;   //从1开始
+            wr_ic.CardID = card;  //0-9
+            wr_ic.SectorNum = sector;   //1-15
+            wr_ic.Key = new byte[6] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };    //初始密码,固定,不会改动
+            wr_ic.Block0Data = new byte[16];
+            wr_ic.Block1Data = new byte[16];
+            wr_ic.Block2Data = new byte[16];
 
             // A block whose text equals the all-"00" hex string is left as 16 zero bytes.
             // Otherwise its UTF-8 bytes are copied in, and more than 16 bytes throws.
-            if (!txtBlock1.Equals("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00")) { Encoding.UTF8.GetBytes(txtBlock1).CopyTo(wevt_wr_ic.Block0Data, 0); }
-            if (!txtBlock2.Equals("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00")) { Encoding.UTF8.GetBytes(txtBlock2).CopyTo(wevt_wr_ic.Block1Data, 0); }
-            if (!txtBlock3.Equals("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00")) { Encoding.UTF8.GetBytes(txtBlock3).CopyTo(wevt_wr_ic.Block2Data, 0); }
+            if (!txtBlock1.Equals("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00")) { Encoding.UTF8.GetBytes(txtBlock1).CopyTo(wr_ic.Block0Data, 0); }
+            if (!txtBlock2.Equals("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00")) { Encoding.UTF8.GetBytes(txtBlock2).CopyTo(wr_ic.Block1Data, 0); }
+            if (!txtBlock3.Equals("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00")) { Encoding.UTF8.GetBytes(txtBlock3).CopyTo(wr_ic.Block2Data, 0); }
 
-            ret = API.TCP105_WriteICCard(ctr_ip, PMS105.SEQ_FIRST, 10, ref wevt_wr_ic);
+            ret = API.TCP105_WriteICCard(ctr_ip, PMS105.SEQ_FIRST, 10, ref wr_ic);
             SimpleLog.Log(" . " + Common.getErrorMessage(ret));
 
             return ret;
@@ -312,17 +312,17 @@ namespace PMS105CL
             SimpleLog.Log(String.Format("PlayVoice({0}).({1}) ", ctr_ip, voicesList.Count > 0 ? voicesList[0] : -1) + Common.getErrorMessage(ret));
             return ret;
         }
-        public static byte PlayCharge(string ctr_ip, object value, string charge)
+        public static byte PlayCharge(string ctr_ip, object carType, string charge)
         {
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
-            API.STRUCT_PLAY_CHARGE voice = new API.STRUCT_PLAY_CHARGE();
-            voice.CarType = Convert.ToByte(value);
-            // Parse throws on non-numeric text or on values over 65535. Convert.ToByte on value
+            API.STRUCT_PLAY_CHARGE playCharge = new API.STRUCT_PLAY_CHARGE();
+            playCharge.CarType = Convert.ToByte(carType);
+            // Parse throws on non-numeric text or on values over 65535. Convert.ToByte on carType
             // throws above 255.
-            voice.Charge = (UInt16)(UInt16.Parse(charge));
+            playCharge.Charge = UInt16.Parse(charge);
 
-            ret = API.TCP105_PlayCharge(ctr_ip, PMS105.SEQ_FIRST, 1, ref voice);
+            ret = API.TCP105_PlayCharge(ctr_ip, PMS105.SEQ_FIRST, 1, ref playCharge);
             SimpleLog.Log(" . " + Common.getErrorMessage(ret));
 
             return ret;
@@ -335,7 +335,7 @@ namespace PMS105CL
             API.STRUCT_PLAY_PERIOD period = new API.STRUCT_PLAY_PERIOD();
             // Year must parse within 0 to 65535, and month and day must each fit a byte, or this
             // method throws before anything is sent.
-            period.Year = (UInt16)(UInt16.Parse(year));
+            period.Year = UInt16.Parse(year);
             period.Month = Convert.ToByte(month);
             period.Day = Convert.ToByte(day);
 
@@ -351,7 +351,7 @@ namespace PMS105CL
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
             // The day count must parse as 0 to 65535, otherwise Parse throws.
-            UInt16 days = (UInt16)(UInt16.Parse(remainDays));
+            UInt16 days = UInt16.Parse(remainDays);
             ret = API.TCP105_PlayPeriodDays(ctr_ip, PMS105.SEQ_FIRST, 1, days);
             SimpleLog.Log(" . " + Common.getErrorMessage(ret));
 
@@ -364,19 +364,19 @@ namespace PMS105CL
         /// <param name="ctr_ip"></param>
         /// <param name="text"></param>
         /// <returns></returns>
-        public static byte RS485Transmit(string ctr_ip, string context)
+        public static byte RS485Transmit(string ctr_ip, string text)
         {
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
-            byte[] bufContext = Encoding.UTF8.GetBytes(context);
-            API.STRUCT_RS485_TRANS rs785 = new API.STRUCT_RS485_TRANS();
+            byte[] bufText = Encoding.UTF8.GetBytes(text);
+            API.STRUCT_RS485_TRANS rs485 = new API.STRUCT_RS485_TRANS();
             // Input longer than 255 UTF-8 bytes throws here. Input longer than 128 bytes throws at
             // the copy below.
-            rs785.Translen = Convert.ToByte(bufContext.Length);
-            rs785.TransData = new byte[128];
-            bufContext.CopyTo(rs785.TransData, 0);  //不会影响TransDataLen
+            rs485.Translen = Convert.ToByte(bufText.Length);
+            rs485.TransData = new byte[128];
+            bufText.CopyTo(rs485.TransData, 0);  //不会影响TransDataLen
 
-            ret = API.TCP105_RS485Transmit(ctr_ip, PMS105.SEQ_FIRST, 2, ref rs785);
+            ret = API.TCP105_RS485Transmit(ctr_ip, PMS105.SEQ_FIRST, 2, ref rs485);
             SimpleLog.Log(" . " + Common.getErrorMessage(ret));
 
             return ret;
@@ -516,7 +516,7 @@ namespace PMS105CL
         {
             byte ret = (byte)PMS105.ERROR_NUMBER.UKNOWN;
 
-            byte light = (byte)(on == false ? 0 : 1);
+            byte light = on == false ? API.LIGHT_CLOSE : API.LIGHT_OPEN;
             ret = API.TCP105_LightControl(ctr_ip, PMS105.SEQ_FIRST, 1, light);
             SimpleLog.Log("LightControl(" + ctr_ip + ", " + (on ? "on" : "off") + ") " + Common.getErrorMessage(ret));
             return ret;
@@ -539,20 +539,21 @@ namespace PMS105CL
             RelayControl(ctr_ip, API.RELAYS.RLY_OPEN, API.RELAY_STATE.ON);
             RelayControl(ctr_ip, API.RELAYS.RLY_CLOSE, API.RELAY_STATE.OFF);
             RelayControl(ctr_ip, API.RELAYS.RLY_STOP, API.RELAY_STATE.OFF);
-            // The voice index depends on direction: 56 plays at an entrance and 57 at an exit.
-            PlayVoice(ctr_ip, new List<byte>() { (byte)(exit == false ? 56 : 57) });
+            // The voice depends on direction: pls_enter plays at an entrance and
+            // thanks_have_a_nice_day at an exit.
+            PlayVoice(ctr_ip, new List<byte>() { (byte)(exit == false ? VOICE.pls_enter : VOICE.thanks_have_a_nice_day) });
             
-            // The config value is in seconds and is scaled to milliseconds despite the local's
-            // name; for example 2.5 gives 2500. Ceiling rounds any fractional millisecond up. A
+            // The config value is in seconds and is scaled to milliseconds; for example 2.5
+            // gives 2500. Ceiling rounds any fractional millisecond up. A
             // value of zero or less schedules no release, so the open relay stays on until
             // CloseBarrier or StopBarrier switches it off.
-            int sec = (int)Math.Ceiling(Dispenser.config.gateOpenTimeOutInSec * 1000); //5s
-            if (sec > 0)
+            int msec = (int)Math.Ceiling(Dispenser.config.gateOpenTimeOutInSec * 1000); //5s
+            if (msec > 0)
             {
                 // The IP is passed as the timer state rather than captured, so the callback
                 // releases the open relay on the same controller that was opened, even if the
                 // caller reuses its variable.
-                Timeout.SetAsync(sec, delegate (object ip)
+                Timeout.SetAsync(msec, delegate (object ip)
                 {
                     RelayControl((string)ip, API.RELAYS.RLY_OPEN, API.RELAY_STATE.OFF);                            
                     return 0;
@@ -567,8 +568,8 @@ namespace PMS105CL
             RelayControl(ctr_ip, API.RELAYS.RLY_OPEN, API.RELAY_STATE.OFF);
             RelayControl(ctr_ip, API.RELAYS.RLY_CLOSE, API.RELAY_STATE.ON);
             RelayControl(ctr_ip, API.RELAYS.RLY_STOP, API.RELAY_STATE.OFF);
-            // After the relays are set, barrier command 0 is also sent.
-            BarrierControl(ctr_ip, 0);
+            // After the relays are set, the barrier close command is also sent.
+            BarrierControl(ctr_ip, API.BARRIER_CLOSE);
             SimpleLog.Log("CloseBarrier(" + ctr_ip + ") ");
         }
         public static void StopBarrier(string ctr_ip)
@@ -617,16 +618,16 @@ namespace PMS105CL
                     // The relay number goes in the high nibble and the on/off flag in the low
                     // nibble. For example, relay 2 switched on sends 0x21. A number outside 1 to 4
                     // leaves state at 0x01.
-                    state = on == true ? (byte)0x11 : (byte)0x10;
+                    state = on == true ? API.RELAY1_ON : API.RELAY1_OFF;
                     break;
                 case 2:
-                    state = on == true ? (byte)0x21 : (byte)0x20;
+                    state = on == true ? API.RELAY2_ON : API.RELAY2_OFF;
                     break;
                 case 3:
-                    state = on == true ? (byte)0x31 : (byte)0x30;
+                    state = on == true ? API.RELAY3_ON : API.RELAY3_OFF;
                     break;
                 case 4:
-                    state = on == true ? (byte)0x41 : (byte)0x40;
+                    state = on == true ? API.RELAY4_ON : API.RELAY4_OFF;
                     break;
             }
             ret = API.TCP105_RelayControl(ctr_ip, PMS105.SEQ_FIRST, PMS105.TIME_OUT_DEFAULT_IN_SECOND, state);

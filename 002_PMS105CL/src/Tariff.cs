@@ -224,7 +224,7 @@ namespace PMS105CL
         private static double CalcByFirstSlotCost(List<TimeSlot> slots, ref double freeMin, ref System.Text.StringBuilder log)
         {
             int c = 0;
-            double cost1 = 0;
+            double firstPrice = 0;
             double duration = 0;
 
             foreach (var slot in slots)
@@ -248,18 +248,18 @@ namespace PMS105CL
 
                     if (pStart <= upto && pEnd >= from)
                     {
-                        var start2 = pStart > from ? pStart : from;
-                        var end2   = pEnd   < upto ? pEnd : upto;
+                        var rangeStart = pStart > from ? pStart : from;
+                        var rangeEnd   = pEnd   < upto ? pEnd : upto;
 
-                        double minutes   = (end2 - start2).TotalMinutes;
+                        double minutes   = (rangeEnd - rangeStart).TotalMinutes;
                         minutes          = Math.Max(0, minutes - freeMin);
                         duration         += minutes / 60.0;
 
-                        log.AppendLine($" | calc.range<Start:{start2}, End: {end2}>, freeMin: {freeMin}, usedMinutes: {minutes}, usedHours: {duration}");
+                        log.AppendLine($" | calc.range<Start:{rangeStart}, End: {rangeEnd}>, freeMin: {freeMin}, usedMinutes: {minutes}, usedHours: {duration}");
                         if(c==0)
                         {
                             log.AppendLine($" | FirstSlotCost.tariff[{day}:{c}]<{from}, {upto}>, freeMin: {freeMin}, tariff.Price: {p.Price}L.E.");
-                            cost1 = p.Price;
+                            firstPrice = p.Price;
                         }
 
                         ++c;
@@ -268,7 +268,7 @@ namespace PMS105CL
                 }
             }
 
-            return cost1*Math.Ceiling(duration);
+            return firstPrice*Math.Ceiling(duration);
         }
 
         public static void EnableLog(bool allow)

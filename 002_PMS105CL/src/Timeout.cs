@@ -18,7 +18,7 @@ namespace PMS105CL
             }
         }
 
-        Func<int> callbac;
+        Func<int> callback;
         public void Clear()
         {
             tmr?.Stop();
@@ -28,7 +28,7 @@ namespace PMS105CL
 
         public Timeout Do(int msec, Func<int> func)
         {
-            callbac = func;
+            callback = func;
             // A new timer replaces any earlier one without stopping it, so Do should be called
             // only once per instance.
             tmr = new System.Timers.Timer(msec);
@@ -40,7 +40,7 @@ namespace PMS105CL
                 // the callback from running.
                 if (tmr != null)
                 {
-                    callbac();
+                    callback();
                 }
                 tmr?.Dispose();
                 tmr = null;
@@ -49,11 +49,11 @@ namespace PMS105CL
             return this;
         }
 
-        public static Timeout Set(int msc, Func<object, int> thing, object param)
+        public static Timeout Set(int msec, Func<object, int> func, object param)
         {
-            return Factory.Do(msc, () =>
+            return Factory.Do(msec, () =>
             {
-                thing(param);
+                func(param);
                 return 0;
             });
         }
@@ -61,13 +61,13 @@ namespace PMS105CL
         /// The callback is moved onto the thread pool and its exceptions are logged, so a failing
         /// callback does not break the timer thread.
         /// </summary>
-        public static Timeout SetAsync(int msc, Func<object, int> thing, object param)
+        public static Timeout SetAsync(int msec, Func<object, int> func, object param)
         {
-            return Factory.Do(msc, () =>
+            return Factory.Do(msec, () =>
             {
                 Task.Run(() =>
                 {
-                    try { thing(param); }
+                    try { func(param); }
                     catch (Exception ex) { SimpleLog.Log(ex); }
                 });
                 return 0;
