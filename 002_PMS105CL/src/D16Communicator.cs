@@ -133,18 +133,16 @@ namespace PMS105CL
             {
                 ResolveInfo resolveInfo = (ResolveInfo)param;
                 D16ScreenInfo dev;
-                var deviceId = resolveInfo.ownerDevice.GetDeviceInfo().deviceID;
-                if (devicesDic.TryGetValue(deviceId, out dev)){
+                if (devicesDic.TryGetValue(resolveInfo.ownerDevice.GetDeviceInfo().deviceID, out dev)){
                     if (dev.isDisplaying)
                     {
                         // Compared as text, so any error code other than kSuccess gives false;
                         // status does not gate any step below.
                         var status = resolveInfo.errorCode.ToString().Equals("kSuccess");
-                        var cmd = resolveInfo.method;
                         // The switch matches on the method name; a default label written before a
                         // case still only runs when no case matches, so "AddProgram" replies never
                         // reach the upload-finished branch.
-                        switch (cmd)
+                        switch (resolveInfo.method)
                         {
                             case "DeleteProgram":
                                 /* even failed still we should continue with upload */
@@ -184,13 +182,9 @@ namespace PMS105CL
         {
             // Matching is by exact, case-sensitive device ID; null means the device is not
             // currently known to the manager.
-            var devices = comMgr.GetDevices();
-            foreach (var device in devices)
+            foreach (var device in comMgr.GetDevices())
             {
-                var info = device.GetDeviceInfo();
-
-                var deviceId = info.deviceID;
-                if (deviceID.Equals(deviceId))
+                if (deviceID.Equals(device.GetDeviceInfo().deviceID))
                 {
                     return device;
                 }
@@ -254,7 +248,7 @@ namespace PMS105CL
         {
             SimpleLog.Log("ScreenMessage: Scree(" + device?.GetDeviceInfo().deviceID + ") Message(" + msg + ")", SimpleLog.Severity.Info);
             // Any message other than "online" or "offline" is only logged.
-            var b = (msg == "online");
+            var isOnLine = (msg == "online");
             if (msg == "online" || msg == "offline")
             {
                 if (device != null)
@@ -269,7 +263,7 @@ namespace PMS105CL
                         if (devicesDic.TryGetValue(deviceId, out dev))
                         {
                             /* next ~ we update online state; a screen met through GetScreenInfo is cleared once */
-                            dev.isOnLine = b;
+                            dev.isOnLine = isOnLine;
                             dev.deviveInfo = info;
                             ClearDeviceOnce(deviceId);
                             // A device added through GetScreenInfo gets its callback confirmed
@@ -286,7 +280,7 @@ namespace PMS105CL
                             // step looks the device up in devicesDic.
                             dev = new D16ScreenInfo();
                             dev.screenID = deviceId;
-                            dev.isOnLine = b;
+                            dev.isOnLine = isOnLine;
                             dev.deviveInfo = info;
                             devicesDic.Add(deviceId, dev);
                             /* New here means we were fresh awake from power camp new screen as well */
@@ -343,12 +337,12 @@ namespace PMS105CL
                             {
                                 if (Device.GetHFileType(fileSession.name) == HFileType.FILE_TYPE_IMAGE)
                                 {
-                                    var exist = fileSession.name;
+                                    var imageName = fileSession.name;
                                     // Names are added once, so repeated file lists do not
                                     // duplicate entries for DeleteFile.
-                                    if (dev.imagesList.IndexOf(exist) < 0)
+                                    if (dev.imagesList.IndexOf(imageName) < 0)
                                     {
-                                        dev.imagesList.Add(exist);
+                                        dev.imagesList.Add(imageName);
                                     }
                                 }
                             }
@@ -356,7 +350,7 @@ namespace PMS105CL
                             {
                                 if (Device.GetHFileType(fileSession.name) == HFileType.FILE_TYPE_VIDEO)
                                 {
-                                    var exist = fileSession.name;
+                                    var videoName = fileSession.name;
                                 }
                             }
                         }

@@ -106,9 +106,8 @@ namespace PMS105CL
         }
         public void Clear()
         {
-            Rectangle rectt = new Rectangle(0, 0, width, height);
             using (SolidBrush brush = new SolidBrush(Color.Black))
-                graphics.FillRectangle(brush, rectt);
+                graphics.FillRectangle(brush, new Rectangle(0, 0, width, height));
         }
 
         /// <summary>
@@ -197,8 +196,8 @@ namespace PMS105CL
                 tRowTextRect.Y = tRowNum.Y = tRowNum2.Y = tRow.Y + h;
                 h += heights[i];
                 Rectangle trect = tRowTextRect;
-                string cpt = txt;
-                string cpns = "0";
+                string label = txt;
+                string number = "0";
 
                 Regex reg = new Regex(@"[0-9]+");
 
@@ -208,16 +207,16 @@ namespace PMS105CL
                     // Only the first digit run is the count. All digit runs are removed from the
                     // label. For example, "Ready: 060" gives label "Ready:" and number "060",
                     // which parses as 60, so isZero is false.
-                    cpt = reg.Replace(txt, "").Trim(); cpns = mat.Value;
+                    label = reg.Replace(txt, "").Trim(); number = mat.Value;
 
                     using (SolidBrush textBrush = new SolidBrush(fontColor))
-                        graphics.DrawString(cpt, fonts[i], textBrush, rtl ? tRowNum2 : tRowNum, format);
+                        graphics.DrawString(label, fonts[i], textBrush, rtl ? tRowNum2 : tRowNum, format);
                     // The number is always drawn in family 2 at the base size, whatever the row's
                     // font.
-                    using (Font fnt2college = new Font(privateFontCollection.Families[2], fnt.Size, FontStyle.Regular))
+                    using (Font numFont = new Font(privateFontCollection.Families[2], fnt.Size, FontStyle.Regular))
                     using (SolidBrush numBrush = new SolidBrush(fontColor))
-                        graphics.DrawString(cpns, fnt2college, numBrush, rtl ? tRowNum : tRowNum2, format);
-                    isZero = int.Parse(cpns) == 0;
+                        graphics.DrawString(number, numFont, numBrush, rtl ? tRowNum : tRowNum2, format);
+                    isZero = int.Parse(number) == 0;
                     // The signal is repainted for every numbered line, so the last count decides
                     // it.
                     DrawTrafficSignal(graphics, trafficRect, isZero);
@@ -227,17 +226,17 @@ namespace PMS105CL
                     // Text before the "<" is kept as a prefix. With count 60, "Park is
                     // <Closed,Opened>" becomes "Park is Opened" in green.
                     reg = new Regex(@"([^<]*)<([^,]+),([^>]+)>");
-                    mat = reg.Match(cpt);
+                    mat = reg.Match(label);
                     if (mat.Success)
                     {
-                        string cpt_rest = mat.Groups[1].Value.Trim();
-                        string str = (string.IsNullOrEmpty(cpt_rest) ? "" : (cpt_rest + " ")) + mat.Groups[isZero ? 2 : 3].Value;
+                        string prefix = mat.Groups[1].Value.Trim();
+                        string str = (string.IsNullOrEmpty(prefix) ? "" : (prefix + " ")) + mat.Groups[isZero ? 2 : 3].Value;
                         graphics.DrawString(str, fonts[i], isZero ? Brushes.Red : Brushes.Green, trect, format);
                     }
                     else
                     {
                         using (SolidBrush textBrush = new SolidBrush(fontColor))
-                            graphics.DrawString(cpt, fonts[i], textBrush, trect, format);
+                            graphics.DrawString(label, fonts[i], textBrush, trect, format);
                     }
                 }
             }
@@ -273,9 +272,9 @@ namespace PMS105CL
                 var ry = signalRect1.Y + r;
                 // The 45° slash runs from the upper right to the lower left through the centre of
                 // the left circle.
-                var rtparam = Math.PI / 4f;
-                var rymos = r * (float)Math.Cos(rtparam); var rsmos = r * (float)Math.Sin(rtparam);
-                PointF p1 = new System.Drawing.PointF(rx + rymos, ry - rsmos), p2 = new System.Drawing.PointF(rx - rymos, ry + rsmos);
+                var angle = Math.PI / 4f;
+                var dx = r * (float)Math.Cos(angle); var dy = r * (float)Math.Sin(angle);
+                PointF p1 = new System.Drawing.PointF(rx + dx, ry - dy), p2 = new System.Drawing.PointF(rx - dx, ry + dy);
                 graphics.DrawLine(p, p1, p2);
                 p.Dispose();
             }
@@ -342,9 +341,9 @@ namespace PMS105CL
             lnsInfo = FindHLinePosition(text, rect, graphics, fnt, format);
 
             SolidBrush brush = new SolidBrush(Color.Black);
-            Font fntX = new Font(privateFontCollection.Families[2], fontSize, FontStyle.Regular);
+            Font numFont = new Font(privateFontCollection.Families[2], fontSize, FontStyle.Regular);
 
-            int sepX = AlignNums(fontColor, tempId, brush, fntX);
+            int sepX = AlignNums(fontColor, tempId, brush, numFont);
             DrawSolidLine(fontColor, brush, sepX);
 
             if (tempLang[tempId] == Text_LANG.English)
@@ -359,7 +358,7 @@ namespace PMS105CL
                 graphics.DrawImage(devCnx, new Point(-1 * allMargin, 0));
                 graphics.FillRectangle(brush, new Rectangle(width - allMargin, 0, allMargin, height));
             }
-            fntX.Dispose();
+            numFont.Dispose();
             brush.Dispose();
         }
 
@@ -393,7 +392,7 @@ namespace PMS105CL
         /// column at the leftmost number with the separator to its right. English anchors it at the
         /// rightmost edge with the separator to its left. Returns 0 when there are no numbers.
         /// </summary>
-        private int AlignNums(Color fontColor, int tempId, SolidBrush brush, Font fntX)
+        private int AlignNums(Color fontColor, int tempId, SolidBrush brush, Font numFont)
         {
             int maxLen = 0;
             int sepX = 0;
@@ -406,7 +405,7 @@ namespace PMS105CL
 
                 numRect.Width = Math.Max(numInfo.Recangle.Width, numRect.Width + sepMargin);
 
-                if ((int)tempLang[tempId] == (int)Text_LANG.Arabic)
+                if (tempLang[tempId] == Text_LANG.Arabic)
                 {
                     numRect.X = numInfo == numsInfo[0] ? numInfo.Recangle.X : Math.Min(numInfo.Recangle.X, numRect.X);
                     sepX = numRect.X + numRect.Width + sepMargin;
@@ -428,15 +427,15 @@ namespace PMS105CL
                 // becomes " 60" when "110" is present.
                 string num = numInfo.Word.PadLeft(maxLen, ' ');
 
-                SizeF textSpace = graphics.MeasureString(num, fntX);
+                SizeF textSpace = graphics.MeasureString(num, numFont);
                 int textWidth = (int)Math.Ceiling(textSpace.Width);
 
-                Rectangle rtArabic = new Rectangle(numRect.X + (numRect.Width - textWidth), numInfo.Recangle.Y, Math.Max(numRect.Width, textWidth), numInfo.Recangle.Height);
+                Rectangle numCell = new Rectangle(numRect.X + (numRect.Width - textWidth), numInfo.Recangle.Y, Math.Max(numRect.Width, textWidth), numInfo.Recangle.Height);
                 // Colours cycle White, LightGreen, Fuchsia in the order the numbers appear.
                 using (SolidBrush numBrush = new SolidBrush(numInfo.Color))
-                    graphics.DrawString(num, fntX, numBrush, rtArabic);
+                    graphics.DrawString(num, numFont, numBrush, numCell);
                 using (Pen sepPen = new Pen(fontColor, lnWidth))
-                    graphics.DrawLine(sepPen, new Point(sepX, rtArabic.Y), new Point(sepX, rtArabic.Y + rtArabic.Height));
+                    graphics.DrawLine(sepPen, new Point(sepX, numCell.Y), new Point(sepX, numCell.Y + numCell.Height));
             }
             return sepX;
         }
