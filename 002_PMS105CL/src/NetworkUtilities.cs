@@ -43,7 +43,7 @@ namespace PMS105CL
                     HOSTENT hostent = (HOSTENT)Marshal.PtrToStructure(ptr, typeof(HOSTENT));
                     ControllerConfig objControllerConfig = new ControllerConfig();
 
-                    uint ipsegment = objControllerConfig.ToInt("255.255.255.0");
+                    uint subnetMask = objControllerConfig.ToInt("255.255.255.0");
 
                     int i = 0;
                     while (true)
@@ -60,10 +60,10 @@ namespace PMS105CL
                         // keeps network byte order.
                         String pIP = new IPAddress(addr.s_addr).ToString();
 
-                        uint ip = objControllerConfig.ToInt(pIP);
-                        uint ip1 = objControllerConfig.ToInt(termIP);
+                        uint hostAddr = objControllerConfig.ToInt(pIP);
+                        uint termAddr = objControllerConfig.ToInt(termIP);
 
-                        if ((ip & ipsegment) == (ip1 & ipsegment))
+                        if ((hostAddr & subnetMask) == (termAddr & subnetMask))
                         {
                             return pIP;
                         }
@@ -84,8 +84,7 @@ namespace PMS105CL
         /// </summary>
         public uint ToInt(string ipAddress)
         {
-            var IpN = IPAddress.Parse(ipAddress).GetAddressBytes();
-            return BitConverter.ToUInt32(IpN, 0);
+            return BitConverter.ToUInt32(IPAddress.Parse(ipAddress).GetAddressBytes(), 0);
         }
 
     }

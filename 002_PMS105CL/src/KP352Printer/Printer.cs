@@ -301,17 +301,16 @@ namespace KP352Printer
                 //This line begins the print document.
                 if (NativeMethods.StartDocPrinter(hPrinter, 1, printInfo))
                 {
-                    int printJob;
-                    byte[] documentBytes = document;
+                    int bytesWritten;
 
                     // WritePrinter reads from unmanaged memory, so the bytes are copied out first
                     // and the buffer is freed only after the write.
-                    IntPtr pUnmanagedBytes = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(documentBytes.Length);
-                    System.Runtime.InteropServices.Marshal.Copy(documentBytes, 0, pUnmanagedBytes, documentBytes.Length);
+                    IntPtr pUnmanagedBytes = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(document.Length);
+                    System.Runtime.InteropServices.Marshal.Copy(document, 0, pUnmanagedBytes, document.Length);
                     if (NativeMethods.StartPagePrinter(hPrinter))
                     {
                         // Write your bytes.
-                        NativeMethods.WritePrinter(hPrinter, pUnmanagedBytes, documentBytes.Length, out printJob);
+                        NativeMethods.WritePrinter(hPrinter, pUnmanagedBytes, document.Length, out bytesWritten);
                         NativeMethods.EndPagePrinter(hPrinter);
                     }
                     else
@@ -353,9 +352,8 @@ namespace KP352Printer
             bw.Write(System.Text.Encoding.GetEncoding(1256).GetBytes(dateTime));
             bw.Write((byte)0x0A);
             // 50 is ASCII '2', which selects QR model 2.
-            byte c = 50;
             byte[]
-                modelCommand = new byte[] { 0x1D, 0x28, 0x6B, 0x04, 0x00, 0x31, 0x41, c, 0x00 };// QR Code: Select the model
+                modelCommand = new byte[] { 0x1D, 0x28, 0x6B, 0x04, 0x00, 0x31, 0x41, 50, 0x00 };// QR Code: Select the model
             byte[]
                 sizeCommand = new byte[] { 0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x43, 0x07 };// QR Code: Set the size of module — input ascii code 7 as cell size
 
@@ -367,11 +365,11 @@ namespace KP352Printer
             // then 0.
             int l = ticketID.Length + 3;
             byte
-                sizeLow = (byte)(l / 256);
+                sizeHigh = (byte)(l / 256);
             byte
-                sizeHigh = (byte)(l % 256);
+                sizeLow = (byte)(l % 256);
             byte[]
-                storeCommand = new byte[] { 0x1D, 0x28, 0x6B, sizeHigh, sizeLow, 0x31, 0x50, 0x30 };// store the data in the symbol storage area
+                storeCommand = new byte[] { 0x1D, 0x28, 0x6B, sizeLow, sizeHigh, 0x31, 0x50, 0x30 };// store the data in the symbol storage area
             byte[]
                 printCommand = new byte[] { 0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x51, 0x30 };// print the symbol data in the symbol storage area
             // Model, size and error level must be set before the store, and the data must be
@@ -413,7 +411,7 @@ namespace KP352Printer
             };
             Func<byte, byte> toRtlArb = (byte ch) =>
             {
-                return ch == 223 ? (byte)152 : (byte)ch;
+                return ch == 223 ? (byte)152 : ch;
             };
             Func<byte, bool> isNeutral = (byte ch) =>
             {
@@ -430,16 +428,16 @@ namespace KP352Printer
                     PMS105CL.Common.between(ch, 249L, 249L) ||
                     PMS105CL.Common.between(ch, 251L, 254L);
             };
-            int index = 0;
+            int runStart = 0;
             // This holds the last position seen in the open run, whether neutral or not, and -1
             // right after a run is placed.
-            int lastNeutralChar = -1;
+            int runEnd = -1;
             CONTEXT curContext = CONTEXT.ENG;
             for (int i = 0; i < length; i++)
             {
                 if (isNeutral(bytes[i]))
                 {
-                    lastNeutralChar = i;
+                    runEnd = i;
                     continue;
                 }
                 if (isRtlArb(bytes[i]))
@@ -447,19 +445,19 @@ namespace KP352Printer
                     bytes[i] = toRtlArb(bytes[i]);
                     if (curContext == CONTEXT.ENG)
                     {
-                        if (index >= 0 && lastNeutralChar >= 0)
+                        if (runStart >= 0 && runEnd >= 0)
                         {
-                            Copy(ref bytes, index, lastNeutralChar,
-                                    ref dist, length - (lastNeutralChar + 1));
-                            index = i;
-                            lastNeutralChar = -1;
+                            Copy(ref bytes, runStart, runEnd,
+                                    ref dist, length - (runEnd + 1));
+                            runStart = i;
+                            runEnd = -1;
                         }
                     }
-                    if (index < 0)
+                    if (runStart < 0)
                     {
-                        index = i;
+                        runStart = i;
                     }
-                    lastNeutralChar = i;
+                    runEnd = i;
                     curContext = CONTEXT.ARB;
 
                 }
@@ -468,34 +466,34 @@ namespace KP352Printer
 
                     if (curContext == CONTEXT.ARB)
                     {
-                        if (index >= 0 && lastNeutralChar >= 0)
+                        if (runStart >= 0 && runEnd >= 0)
                         {
-                            CopyReverse(ref bytes, index, lastNeutralChar,
-                                    ref dist, length - (lastNeutralChar + 1));
-                            index = i;
-                            lastNeutralChar = -1;
+                            CopyReverse(ref bytes, runStart, runEnd,
+                                    ref dist, length - (runEnd + 1));
+                            runStart = i;
+                            runEnd = -1;
                         }
                     }
-                    if (index < 0)
+                    if (runStart < 0)
                     {
-                        index = i;
+                        runStart = i;
                     }
-                    lastNeutralChar = i;
+                    runEnd = i;
                     curContext = CONTEXT.ENG;
                 }
             }
             // Places the run that is still open at the end of the string.
-            if (index >= 0 && lastNeutralChar >= 0)
+            if (runStart >= 0 && runEnd >= 0)
             {
                 if (curContext == CONTEXT.ENG)
                 {
-                    Copy(ref bytes, index, lastNeutralChar,
-                            ref dist, length - (lastNeutralChar + 1));
+                    Copy(ref bytes, runStart, runEnd,
+                            ref dist, length - (runEnd + 1));
                 }
                 else
                 {
-                    CopyReverse(ref bytes, index, lastNeutralChar,
-                                    ref dist, length - (lastNeutralChar + 1));
+                    CopyReverse(ref bytes, runStart, runEnd,
+                                    ref dist, length - (runEnd + 1));
                 }
             }
 
