@@ -426,8 +426,7 @@ namespace PMS105CL.Provider
 
         private double LogTime_End()
         {
-            TimeSpan ts = DateTime.Now.Subtract(logLocalRefrenceTime);
-            elapsedTime = ts.TotalMilliseconds;
+            elapsedTime = DateTime.Now.Subtract(logLocalRefrenceTime).TotalMilliseconds;
             return elapsedTime;
         }
 

@@ -43,7 +43,7 @@ namespace PMS105CL.Provider
             ReadCommonFields(u);
             // Unboxing as long fails if the stored id is not a 64-bit integer. That
             // InvalidCastException is not caught.
-            u.id = Convert.ToInt64((long)ReadFromReader("id", -1));
+            u.id = (long)ReadFromReader("id", -1);
             u.UserName = (string)ReadFromReader("username", "");
             u.Password = (string)ReadFromReader("password", "");
             u.Permissions = (long)ReadFromReader("permission", (long)0);
@@ -137,7 +137,7 @@ namespace PMS105CL.Provider
                 ";
             // The following SELECT reads the id this connection's insert was given. The row is tagged
             // with id_helper, and the tag is cleared right after the insert.
-            string qrKyAdd = @"
+            string qryAdd = @"
                 INSERT INTO sys_users
                     (
                         id_helper,
@@ -167,7 +167,7 @@ namespace PMS105CL.Provider
                     );
                 SELECT last_insert_rowid();
                 ";
-            string qry = isnew?qrKyAdd : qryUpd;
+            string qry = isnew?qryAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             parameters.Add(new KeyValuePair<string, object>("@username", usr.UserName));
             parameters.Add(new KeyValuePair<string, object>("@password", usr.Password));
@@ -242,13 +242,13 @@ namespace PMS105CL.Provider
                 else
                 {
                     UserNode nodeFromCache = null;
-                    UserNode requestSign = new UserNode(name, password, 0);
+                    UserNode requestUser = new UserNode(name, password, 0);
                     // Matching is decided by UserNode.Equals against a node built from the
                     // supplied name and password.
-                    result = dbUser.Equals(requestSign);
+                    result = dbUser.Equals(requestUser);
                     // The first successful login caches the user, and later logins do not replace
                     // that entry.
-                    if (result && !knownUsers.TryGetValue(requestSign.UserName, out nodeFromCache))
+                    if (result && !knownUsers.TryGetValue(requestUser.UserName, out nodeFromCache))
                     {
                         knownUsers.TryAdd(dbUser.UserName, dbUser);
                     }

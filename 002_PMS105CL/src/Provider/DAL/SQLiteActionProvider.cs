@@ -103,7 +103,7 @@ namespace PMS105CL.Provider.DAL
                 WHERE
                     id = @id;
                 ";
-            string qrKyAdd = @"
+            string qryAdd = @"
                 INSERT INTO pms_actions
                     (
                         id_helper,
@@ -128,7 +128,7 @@ namespace PMS105CL.Provider.DAL
                     );
                 SELECT last_insert_rowid();
                 ";
-            string qry = isnew ? qrKyAdd : qryUpd;
+            string qry = isnew ? qryAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             parameters.Add(new KeyValuePair<string, object>("@card", act.card));
             parameters.Add(new KeyValuePair<string, object>("@action", act.action));

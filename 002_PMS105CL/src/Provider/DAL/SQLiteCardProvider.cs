@@ -54,10 +54,10 @@ namespace PMS105CL.Provider.DAL
 
         #region Public interface
         /// <summary>
-        /// Returns the stored card whose number lies within step of id, the nearest first, or
+        /// Returns the stored card whose number lies within step of card, the nearest first, or
         /// null when there is none.
         /// </summary>
-        public CardNode GetCardByID(uint id, int step = 0)
+        public CardNode GetCardByID(uint card, int step = 0)
         {
             if (!StartSQLiteConnection()) return null;
             string qry = @"
@@ -66,9 +66,9 @@ namespace PMS105CL.Provider.DAL
                 ORDER BY ABS(card - @card), id DESC
                 LIMIT 1";
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-            parameters.Add(new KeyValuePair<string, object>("@card", (long)id));
-            parameters.Add(new KeyValuePair<string, object>("@card_from", (long)id - step));
-            parameters.Add(new KeyValuePair<string, object>("@card_to", (long)id + step));
+            parameters.Add(new KeyValuePair<string, object>("@card", (long)card));
+            parameters.Add(new KeyValuePair<string, object>("@card_from", (long)card - step));
+            parameters.Add(new KeyValuePair<string, object>("@card_to", (long)card + step));
 
             ExecuteReader(qry, parameters);
             List<CardNode> _cards = GetNodeCollectionFromReader();
@@ -118,7 +118,7 @@ namespace PMS105CL.Provider.DAL
                 WHERE
                     id = @id;
                 ";
-            string qrKyAdd = @"
+            string qryAdd = @"
                 INSERT INTO pms_cards
                     (
                         id_helper,
@@ -143,7 +143,7 @@ namespace PMS105CL.Provider.DAL
                     );
                 SELECT last_insert_rowid();
                 ";
-            string qry = isnew ? qrKyAdd : qryUpd;
+            string qry = isnew ? qryAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             parameters.Add(new KeyValuePair<string, object>("@card", card.card));
             parameters.Add(new KeyValuePair<string, object>("@plate", card.plate));

@@ -85,7 +85,7 @@ namespace PMS105CL.Provider.DAL
                 WHERE
                     id = @id;
                 ";
-            string qrKyAdd = @"
+            string qryAdd = @"
                 INSERT INTO pms_members
                     (
                         id_helper,
@@ -118,7 +118,7 @@ namespace PMS105CL.Provider.DAL
                     );
                 SELECT last_insert_rowid();
                 ";
-            string qry = isnew ? qrKyAdd : qryUpd;
+            string qry = isnew ? qryAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             parameters.Add(new KeyValuePair<string, object>("@card", mb.card));
             parameters.Add(new KeyValuePair<string, object>("@first_name", mb.first_name));

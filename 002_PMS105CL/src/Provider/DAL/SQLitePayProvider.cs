@@ -73,7 +73,7 @@ namespace PMS105CL.Provider.DAL
                 WHERE
                     id = @id;
                 ";
-            string qrKyAdd = @"
+            string qryAdd = @"
                 INSERT INTO pms_payments
                     (
                         id_helper,
@@ -94,7 +94,7 @@ namespace PMS105CL.Provider.DAL
                     );
                 SELECT last_insert_rowid();
                 ";
-            string qry = isnew ? qrKyAdd : qryUpd;
+            string qry = isnew ? qryAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             parameters.Add(new KeyValuePair<string, object>("@credit_id", pn.credit_id));
             parameters.Add(new KeyValuePair<string, object>("@card", pn.card));

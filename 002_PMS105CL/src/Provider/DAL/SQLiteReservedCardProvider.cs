@@ -71,7 +71,7 @@ namespace PMS105CL.Provider.DAL
                 WHERE
                     id = @id;
                 ";
-            string qrKyAdd = @"
+            string qryAdd = @"
                 INSERT INTO pms_reserved_cards
                     (
                         id_helper,
@@ -90,7 +90,7 @@ namespace PMS105CL.Provider.DAL
                     );
                 SELECT last_insert_rowid();
                 ";
-            string qry = isnew ? qrKyAdd : qryUpd;
+            string qry = isnew ? qryAdd : qryUpd;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             parameters.Add(new KeyValuePair<string, object>("@card_from", rc.card_from));
             parameters.Add(new KeyValuePair<string, object>("@card_to", rc.card_to));
